@@ -158,7 +158,7 @@ namespace Client.Scenes.Views
         private void StyleChat(DXControl c)
         {
             if (c is DXTabControl tabs && !chatChrome.ContainsKey(tabs)) chatChrome[tabs] = new ObsidianChatChrome(tabs);
-            foreach (var tabs in chatChrome.Keys.Where(k => k.IsDisposed).ToArray()) chatChrome.Remove(tabs);
+            foreach (var disposed in chatChrome.Keys.Where(k => k.IsDisposed).ToArray()) chatChrome.Remove(disposed);
         }
         private void PaintPlayer(Graphics g, Size s)
         {

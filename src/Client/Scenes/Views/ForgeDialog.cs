@@ -39,7 +39,7 @@ public sealed class ForgeDialog : DXWindow
                     : (p.Target.GridType == GridType.Equipment ? game.Equipment : null);
                 if (target != null && p.Target.Slot >= 0 && p.Target.Slot < target.Length)
                 {
-                    CellLinkInfo[] grid = p.Target.GridType == GridType.Inventory ? game.InventoryBox.Grid.Grid : game.CharacterBox.Grid;
+                    DXItemCell[] grid = p.Target.GridType == GridType.Inventory ? game.InventoryBox.Grid.Grid : game.CharacterBox.Grid;
                     grid[p.Target.Slot].Item = p.Item;
                 }
             }

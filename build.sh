@@ -1,0 +1,15 @@
+#!/bin/bash
+# ./build.sh test  - restore, build everything, run the xunit tests under Xvfb
+# ./build.sh start - build, start the stand-in server, then the client
+set -e
+cd "$(dirname "$0")"
+NUGET=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: //')
+case "$1" in
+  test)
+    dotnet build tests/Client.Tests -nologo -v q
+    xvfb-run -a mono "$NUGET/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/Client.Tests/bin/Debug/Client.Tests.dll -noappdomain ;;
+  start)
+    dotnet build src/Client -nologo -v q
+    mono src/Client/bin/Debug/Client.exe ;;
+  *) echo "usage: ./build.sh test|start"; exit 2 ;;
+esac

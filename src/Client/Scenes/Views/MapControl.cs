@@ -1,0 +1,54 @@
+using System.Drawing;
+using Client.Controls;
+using Client.Models;
+using Library;
+using Library.SystemModels;
+using Shared.Rendering;
+
+namespace Client.Scenes.Views;
+
+public sealed class Cell
+{
+    public int BackImage { get; set; }
+    public int MiddleImage { get; set; }
+    public int FrontImage { get; set; }
+    public bool Flag { get; set; }
+}
+
+public sealed class MapControl : DXControl
+{
+    public static UserObject User;
+    public static int OffSetX, OffSetY, PixelOffsetX, PixelOffsetY;
+    public Cell[,] Cells { get; private set; }
+    public int Width { get; private set; }
+    public int Height { get; private set; }
+    public MapInfo MapInfo { get; private set; }
+    public List<MapObject> Objects { get; } = new();
+
+    public MapControl(GameScene scene)
+    {
+        Parent = scene; Size = scene.Size; IsControl = false;
+        OffSetX = Size.Width / 2 / Globals.CellWidth; OffSetY = Size.Height / 2 / Globals.CellHeight;
+    }
+
+    // No map files ship with this client: a map is a blank placeholder of MapInfo's size, all open ground.
+    public void LoadMap(MapInfo info)
+    {
+        MapInfo = info; Width = Math.Max(1, info?.Width ?? 100); Height = Math.Max(1, info?.Height ?? 100);
+        Cells = new Cell[Width, Height];
+        for (int x = 0; x < Width; x++) for (int y = 0; y < Height; y++) Cells[x, y] = new Cell { BackImage = 1 };
+    }
+
+    public Point ScreenPoint(Point tile) => new((tile.X - User.CurrentLocation.X + OffSetX) * Globals.CellWidth + PixelOffsetX, (tile.Y - User.CurrentLocation.Y + OffSetY) * Globals.CellHeight + PixelOffsetY);
+
+    protected override void DrawControl()
+    {
+        if (User == null) return;
+        RenderingPipelineManager.FillRectangle(DisplayArea, Color.FromArgb(46, 58, 38));
+        foreach (var o in Objects.Concat(new[] { User }).Where(o => o.Visible && !o.Dead))
+        {
+            var p = ScreenPoint(o.CurrentLocation);
+            RenderingPipelineManager.FillRectangle(new Rectangle(p.X + 12, p.Y - 16, 24, 40), o == User ? Color.SteelBlue : Color.IndianRed);
+        }
+    }
+}

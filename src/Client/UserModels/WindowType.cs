@@ -1,0 +1,3 @@
+namespace Client.UserModels;
+
+public enum WindowType { None, AdventureJournal, InputWindow, EncounterDetails }
