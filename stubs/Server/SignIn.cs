@@ -1,0 +1,3 @@
+namespace Server;
+
+static class SignIn { public static void Start(string prefix) { } }
