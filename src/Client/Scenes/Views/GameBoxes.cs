@@ -44,7 +44,8 @@ public sealed class CharacterBox : GameWindow
     public DXItemCell[] Grid { get; } = new DXItemCell[25];
     public CharacterBox() : base("Character", new Size(260, 260))
     {
-        for (int i = 0; i < Grid.Length; i++) Grid[i] = new DXItemCell { Parent = this, Location = new Point(ClientArea.X + 8 + i % 5 * 40, ClientArea.Y + 50 + i / 5 * 40), Item = GameScene.Game.Equipment[i], Hint = ((EquipmentSlot)i).ToString() };
+        var equipment = new DXItemGrid { GridType = GridType.Equipment, ItemGrid = GameScene.Game.Equipment };
+        for (int i = 0; i < Grid.Length; i++) Grid[i] = new DXItemCell { Parent = this, Grid = equipment, Slot = i, Location = new Point(ClientArea.X + 8 + i % 5 * 40, ClientArea.Y + 50 + i / 5 * 40), Item = GameScene.Game.Equipment[i], Hint = ((EquipmentSlot)i).ToString() };
         var stats = Text(8, 4, 240, 40); VisibleChanged += (_, _) => stats.Text = $"{GameScene.Game.User.Class}  Level {GameScene.Game.User.Level}\nDC {GameScene.Game.User.Stats.GetFormat(Stat.MinDC)}  AC {GameScene.Game.User.Stats.GetFormat(Stat.MinAC)}";
     }
 }
