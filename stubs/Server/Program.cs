@@ -59,7 +59,7 @@ public static partial class Game
     }
 }
 
-public sealed class Player
+public sealed partial class Player
 {
     public string Name;
     public MirClass Class = MirClass.Warrior;

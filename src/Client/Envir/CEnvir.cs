@@ -4,6 +4,7 @@ using Client.Controls;
 using Library;
 using Library.Network;
 using Client.Scenes;
+using Client.Scenes.Views;
 using S = Library.Network.ServerPackets;
 using Shared.Envir;
 using Shared.Rendering;
@@ -93,6 +94,12 @@ public sealed class CConnection : Connection
                 CEnvir.SeasonTransferHost = null; WorldWeatherClock.Sync(g.ServerUtcMilliseconds);
                 var old = DXControl.ActiveScene; DXControl.ActiveScene = new GameScene(old.Size, g); old.Dispose(); break;
             case S.ChatMessage c: GameScene.Game?.ReceiveChat(c.Text, c.Type); break;
+            case S.NPCResponse n when n.DialogType == "companion-skills": GameScene.Game?.CompanionSkillDialog.Open(GameScene.Game.Companion); break;
+            case S.NPCResponse n:
+                if (n.DialogType is "forge-orb" or "forge-masterwork" or "forge-accessory") ForgeDialog.Show(n.DialogType == "forge-orb" ? ForgeOperation.Orb : n.DialogType == "forge-masterwork" ? ForgeOperation.ClassWeapon : ForgeOperation.Accessory);
+                else ForgeDialog.HideForge(); break;
+            case S.CompanionSkillShop c: GameScene.Game?.CompanionSkillDialog.Apply(c); break;
+            case S.SeasonLegacyPage l when GameScene.Game != null: SeasonLegacyDialog.ShowPage(l); break;
         }
     }
 }

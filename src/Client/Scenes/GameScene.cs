@@ -34,6 +34,7 @@ public sealed class GameScene : DXScene
     public ConfigBox ConfigBox { get; }
     public ChatTextBox ChatTextBox { get; }
     public ChatOptionsBox ChatOptionsBox { get; }
+    public NPCCompanionSkillDialog CompanionSkillDialog { get; }
 
     public GameScene(Size size, StartGame p) : base(size)
     {
@@ -54,6 +55,7 @@ public sealed class GameScene : DXScene
         BuffBox = new BuffBox(); DebuffBox = new PlayerDebuffDialog(); GroupHealthBox = new GroupHealthBox(); CompanionBox = new CompanionBox(); MenuBox = new MenuBox(); ConfigBox = new ConfigBox();
         ChatOptionsBox = new ChatOptionsBox(); ChatTextBox = new ChatTextBox();
         var chat = ChatOptionsBox.AddNewTab(null); ChatOptionsBox.AddNewTab(null, "System", chat.CurrentTabControl);
+        CompanionSkillDialog = new NPCCompanionSkillDialog { Parent = this, Visible = false };
         ClassicHud = new ClassicHudController(this);
         RestoreLegacyHudLocations();
     }
