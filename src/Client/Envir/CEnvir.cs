@@ -93,6 +93,9 @@ public sealed class CConnection : Connection
                 CEnvir.SeasonTransferHost = null; WorldWeatherClock.Sync(g.ServerUtcMilliseconds);
                 var old = DXControl.ActiveScene; DXControl.ActiveScene = new GameScene(old.Size, g); old.Dispose(); break;
             case S.ChatMessage c: GameScene.Game?.ReceiveChat(c.Text, c.Type); break;
+            case S.ObjectMonster m: GameScene.Game?.MapControl.AddObject(new Client.Models.MonsterObject { ObjectID = m.ObjectID, Name = m.Name, CurrentLocation = m.Location }); break;
+            case S.ObjectMove m: GameScene.Game?.MapControl.MoveObject(m.ObjectID, m.Location); break;
+            case S.ObjectRemove r: GameScene.Game?.MapControl.RemoveObject(r.ObjectID); break;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 using Client.Controls;
 using Client.Models;
 using Library;
@@ -39,16 +40,22 @@ public sealed class MapControl : DXControl
         for (int x = 0; x < Width; x++) for (int y = 0; y < Height; y++) Cells[x, y] = new Cell { BackImage = 1 };
     }
 
+    public void AddObject(MapObject o) { RemoveObject(o.ObjectID); Objects.Add(o); }
+    public void MoveObject(uint id, Point location) { var o = Objects.FirstOrDefault(x => x.ObjectID == id); if (o != null) o.CurrentLocation = location; }
+    public void RemoveObject(uint id) => Objects.RemoveAll(x => x.ObjectID == id);
+
     public Point ScreenPoint(Point tile) => new((tile.X - User.CurrentLocation.X + OffSetX) * Globals.CellWidth + PixelOffsetX, (tile.Y - User.CurrentLocation.Y + OffSetY) * Globals.CellHeight + PixelOffsetY);
 
     protected override void DrawControl()
     {
         if (User == null) return;
         RenderingPipelineManager.FillRectangle(DisplayArea, Color.FromArgb(46, 58, 38));
+        using var font = new Font(Client.Envir.Config.FontName, 8F);
         foreach (var o in Objects.Concat(new[] { User }).Where(o => o.Visible && !o.Dead))
         {
             var p = ScreenPoint(o.CurrentLocation);
             RenderingPipelineManager.FillRectangle(new Rectangle(p.X + 12, p.Y - 16, 24, 40), o == User ? Color.SteelBlue : Color.IndianRed);
+            TextRenderer.DrawText(RenderingPipelineManager.Graphics, o.Name, font, new Rectangle(p.X - 26, p.Y - 32, 100, 14), Color.White, TextFormatFlags.HorizontalCenter);
         }
     }
 }
