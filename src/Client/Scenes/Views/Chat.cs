@@ -19,7 +19,7 @@ public sealed class ChatTabPanel : DXControl
         GlobalCheckBox = new() { Checked = true }, ObserverCheckBox = new() { Checked = true }, HintCheckBox = new() { Checked = true }, SystemCheckBox = new() { Checked = true }, GainsCheckBox = new() { Checked = true };
     public bool Allows(MessageType type) => type switch
     {
-        MessageType.Normal => LocalCheckBox.Checked, MessageType.WhisperIn => WhisperCheckBox.Checked, MessageType.Group => GroupCheckBox.Checked, MessageType.Guild => GuildCheckBox.Checked,
+        MessageType.Normal => LocalCheckBox.Checked, MessageType.WhisperIn or MessageType.WhisperOut => WhisperCheckBox.Checked, MessageType.Group => GroupCheckBox.Checked, MessageType.Guild => GuildCheckBox.Checked,
         MessageType.Shout => ShoutCheckBox.Checked, MessageType.Global => GlobalCheckBox.Checked, MessageType.Hint => HintCheckBox.Checked, MessageType.Combat => GainsCheckBox.Checked, _ => SystemCheckBox.Checked
     };
 }
@@ -41,7 +41,7 @@ public sealed class ChatTab : DXTab
     }
     public void ReceiveChat(string text, MessageType type)
     {
-        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = history.Count;
+        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = Shown.Count();
         if (newest) ShowNewest();
     }
     public void ShowNewest() => ScrollBar.Value = ScrollBar.MaxValue;
