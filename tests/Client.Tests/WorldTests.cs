@@ -21,6 +21,8 @@ public class WorldTests
         scene.ChatTextBox.ChatModeButton.InvokeMouseClick(); scene.ChatTextBox.ChatModeButton.InvokeMouseClick();
         scene.ChatTextBox.OpenChat(); scene.KeyPress(new KeyPressEventArgs('x')); scene.KeyDown(new KeyEventArgs(Keys.Enter));
         Assert.Equal("!!x", peer.Wait<C.Chat>().Text);
+        scene.ChatTextBox.OpenChat(); foreach (var ch in "@w") scene.KeyPress(new KeyPressEventArgs(ch)); scene.KeyDown(new KeyEventArgs(Keys.Enter));
+        Assert.Equal("@w", peer.Wait<C.Chat>().Text);
 
         peer.Deliver(new S.ChatMessage { Text = "Tester: hi", Type = MessageType.Normal });
         peer.Deliver(new S.ChatMessage { Text = "to Bob: psst", Type = MessageType.WhisperOut });

@@ -70,7 +70,7 @@ public sealed class ChatTextBox : DXControl
         ChatModeButton = new DXButton { Parent = this, Size = new Size(60, 20), Label = { Text = "Local" } };
         ChatModeButton.MouseClick += (_, _) => { Mode = (ChatMode)(((int)Mode + 1) % 6); ChatModeButton.Label.Text = Mode.ToString(); };
         input = new DXTextBox { Parent = this, Location = new Point(62, 0), Size = new Size(338, 20) };
-        input.KeyDown += (_, e) => { if (e.KeyCode != Keys.Enter) return; e.Handled = true; if (input.Text.Length > 0) CEnvir.Enqueue(new C.Chat { Text = Prefix + input.Text }); input.Text = ""; FocusControl = null; };
+        input.KeyDown += (_, e) => { if (e.KeyCode != Keys.Enter) return; e.Handled = true; if (input.Text.Length > 0) CEnvir.Enqueue(new C.Chat { Text = (input.Text.StartsWith("@") ? "" : Prefix) + input.Text }); input.Text = ""; FocusControl = null; };
     }
     string Prefix => Mode switch { ChatMode.Group => "!!", ChatMode.Guild => "!~", ChatMode.Shout => "!", ChatMode.Global => "!@", _ => "" };
     public void OpenChat() { Visible = true; input.SetFocus(); }
