@@ -32,9 +32,9 @@ public sealed class MainPanel : DXControl
     public DXControl NewMailIcon { get; } = new() { Visible = false }; public DXControl CompletedQuestIcon { get; } = new() { Visible = false }; public DXControl AvailableQuestIcon { get; } = new() { Visible = false };
     public MainPanel(GameScene scene)
     {
-        this.scene = scene; Parent = scene; Size = new Size(600, 44); DrawTexture = true; BackColour = Color.FromArgb(220, 24, 21, 17); Border = true;
-        status = new DXLabel { Parent = this, Location = new Point(10, 12), IsControl = false, ForeColour = Color.Wheat };
-        var menu = new DXButton { Parent = this, Location = new Point(510, 12), Label = { Text = "Menu" } }; menu.MouseClick += (_, _) => scene.MenuBox.Visible = !scene.MenuBox.Visible;
+        this.scene = scene; Parent = scene; Size = new Size(600, DefaultHeight); DrawTexture = true; BackColour = Color.FromArgb(220, 24, 21, 17); Border = true;
+        status = new DXLabel { Parent = this, Location = new Point(10, 1), IsControl = false, ForeColour = Color.Wheat };
+        var menu = new DXButton { Parent = this, Location = new Point(510, 0), Label = { Text = "Menu" } }; menu.MouseClick += (_, _) => scene.MenuBox.Visible = !scene.MenuBox.Visible;
     }
     public override void Process() { base.Process(); var u = scene.User; status.Text = $"{u.Name}  Lv {u.Level}   HP {u.CurrentHP}/{u.Stats[Stat.MaxHP]}   MP {u.CurrentMP}/{u.Stats[Stat.MaxMP]}   Gold {u.Gold.Amount:N0}"; }
 }
