@@ -100,6 +100,9 @@ public sealed class CConnection : Connection
                 else ForgeDialog.HideForge(); break;
             case S.CompanionSkillShop c: GameScene.Game?.CompanionSkillDialog.Apply(c); break;
             case S.SeasonLegacyPage l when GameScene.Game != null: SeasonLegacyDialog.ShowPage(l); break;
+            case S.ObjectMonster m: GameScene.Game?.MapControl.AddObject(new Client.Models.MonsterObject { ObjectID = m.ObjectID, Name = m.Name, CurrentLocation = m.Location }); break;
+            case S.ObjectMove m: GameScene.Game?.MapControl.MoveObject(m.ObjectID, m.Location); break;
+            case S.ObjectRemove r: GameScene.Game?.MapControl.RemoveObject(r.ObjectID); break;
         }
     }
 }

@@ -19,7 +19,7 @@ public sealed class ChatTabPanel : DXControl
         GlobalCheckBox = new() { Checked = true }, ObserverCheckBox = new() { Checked = true }, HintCheckBox = new() { Checked = true }, SystemCheckBox = new() { Checked = true }, GainsCheckBox = new() { Checked = true };
     public bool Allows(MessageType type) => type switch
     {
-        MessageType.Normal => LocalCheckBox.Checked, MessageType.WhisperIn => WhisperCheckBox.Checked, MessageType.Group => GroupCheckBox.Checked, MessageType.Guild => GuildCheckBox.Checked,
+        MessageType.Normal => LocalCheckBox.Checked, MessageType.WhisperIn or MessageType.WhisperOut => WhisperCheckBox.Checked, MessageType.Group => GroupCheckBox.Checked, MessageType.Guild => GuildCheckBox.Checked,
         MessageType.Shout => ShoutCheckBox.Checked, MessageType.Global => GlobalCheckBox.Checked, MessageType.Hint => HintCheckBox.Checked, MessageType.Combat => GainsCheckBox.Checked, _ => SystemCheckBox.Checked
     };
 }
@@ -41,7 +41,7 @@ public sealed class ChatTab : DXTab
     }
     public void ReceiveChat(string text, MessageType type)
     {
-        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = history.Count;
+        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = Shown.Count();
         if (newest) ShowNewest();
     }
     public void ShowNewest() => ScrollBar.Value = ScrollBar.MaxValue;
@@ -70,7 +70,7 @@ public sealed class ChatTextBox : DXControl
         ChatModeButton = new DXButton { Parent = this, Size = new Size(60, 20), Label = { Text = "Local" } };
         ChatModeButton.MouseClick += (_, _) => { Mode = (ChatMode)(((int)Mode + 1) % 6); ChatModeButton.Label.Text = Mode.ToString(); };
         input = new DXTextBox { Parent = this, Location = new Point(62, 0), Size = new Size(338, 20) };
-        input.KeyDown += (_, e) => { if (e.KeyCode != Keys.Enter) return; e.Handled = true; if (input.Text.Length > 0) CEnvir.Enqueue(new C.Chat { Text = Prefix + input.Text }); input.Text = ""; FocusControl = null; };
+        input.KeyDown += (_, e) => { if (e.KeyCode != Keys.Enter) return; e.Handled = true; if (input.Text.Length > 0) CEnvir.Enqueue(new C.Chat { Text = (input.Text.StartsWith("@") ? "" : Prefix) + input.Text }); input.Text = ""; FocusControl = null; };
     }
     string Prefix => Mode switch { ChatMode.Group => "!!", ChatMode.Guild => "!~", ChatMode.Shout => "!", ChatMode.Global => "!@", _ => "" };
     public void OpenChat() { Visible = true; input.SetFocus(); }
