@@ -21,14 +21,16 @@ public class AdventureTests
     [Fact]
     public void J6_AtlasTabsPagingAndTreasureAnswer()
     {
-        var (_, peer) = TestGame.Enter();
+        var (scene, peer) = TestGame.Enter();
         peer.Deliver(new S.AtlasStatus { Tab = "home", Pages = 2, Selected = 1, Entries = new() { new() { Index = 1, Name = "Bichon" } }, Text = "Overview" });
         var atlas = Window("World Atlas");
         Click(atlas, "Treasure Hunts");
         var r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("treasures", "view", 0, 0), (r.Tab, r.Action, r.Index, r.Page));
         Click(atlas, "Entries >");
         r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("home", "view", 1), (r.Tab, r.Action, r.Page));
+        peer.Deliver(new S.FrontierStatus { Tab = "professions" });
         peer.Deliver(new S.AtlasStatus { Tab = "treasures", Pages = 1, Selected = 3 });
+        Assert.Same(atlas, scene.Controls.Last()); // a reused window comes back over the one that asked for it
         Click(atlas, "Answer Clue"); Click(Window("Treasure Inscription"), "Answer 2");
         r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("treasures", "answer", 3, 2), (r.Tab, r.Action, r.Index, r.Option));
     }
