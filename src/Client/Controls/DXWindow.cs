@@ -22,7 +22,7 @@ public class DXWindow : DXControl
 
     public DXWindow()
     {
-        DrawTexture = true; BackColour = Color.FromArgb(235, 22, 20, 17); Border = true; Movable = true; Sort = true;
+        DrawTexture = true; BackColour = Color.FromArgb(255, 22, 20, 17); Border = true; Movable = true; Sort = true;
         TitleLabel = new DXLabel { Parent = this, Location = new Point(10, 7), ForeColour = Color.FromArgb(222, 194, 128), IsControl = false };
         CloseButton = new DXButton { Parent = this, Size = new Size(20, 18), Label = { Text = "X" } };
         CloseButton.MouseClick += (_, _) => Visible = false;
