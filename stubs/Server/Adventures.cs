@@ -14,7 +14,7 @@ static class Adventures
     static readonly List<DungeonLootChoice> LootItems = new() { new() { Index = 1, Name = "Crypt Blade" }, new() { Index = 2, Name = "Warden's Ring" }, new() { Index = 3, Name = "Bone Helm" } };
 
     static T Get<T>(Session s, string key, T initial) => s.Player.State.TryGetValue(key, out object v) ? (T)v : initial;
-    static string Lines(string what, int count) => string.Join("\n", Enumerable.Range(1, count).Select(i => $"{what} {i}: scout the area, defeat its guardians and report back."));
+    static string Lines(string what, int count) => string.Join("\n", Enumerable.Range(1, count).Select(i => $"{what} {i}: clear the area and report back."));
 
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Register()
