@@ -1,6 +1,6 @@
 #!/bin/bash
 # ./build.sh test  - restore, build everything, run the xunit tests under Xvfb
-# ./build.sh start - build, start the stand-in server, then the client
+# ./build.sh start [--seasonal-offline] - build, start the stand-in server (stopped when the client exits), then the client
 set -e
 cd "$(dirname "$0")"
 NUGET=$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: //')
@@ -9,7 +9,11 @@ case "$1" in
     dotnet build tests/Client.Tests -nologo -v q
     xvfb-run -a mono "$NUGET/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/Client.Tests/bin/Debug/Client.Tests.dll -noappdomain ;;
   start)
+    dotnet build stubs/Server -nologo -v q
     dotnet build src/Client -nologo -v q
+    mono stubs/Server/bin/Debug/Server.exe "${@:2}" & SERVER=$!
+    trap 'kill $SERVER' EXIT
+    sleep 1
     mono src/Client/bin/Debug/Client.exe ;;
   *) echo "usage: ./build.sh test|start"; exit 2 ;;
 esac

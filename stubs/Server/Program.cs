@@ -38,24 +38,26 @@ public static partial class Game
 
     static void Main(string[] args)
     {
+        SignIn.SeasonalOffline = args.Contains("--seasonal-offline");
         Listen(7000, false); Listen(7001, true); SignIn.Start("http://127.0.0.1:7080/");
-        Console.WriteLine("Stand-in server: game on 127.0.0.1:7000 (normal) and :7001 (seasonal), sign-in on http://127.0.0.1:7080");
-        while (true)
-        {
-            lock (Session.All) foreach (var s in Session.All.ToArray()) { if (!s.Connected) { Session.All.Remove(s); continue; } s.Process(); }
-            Tick?.Invoke();
-            Thread.Sleep(15);
-        }
+        Console.WriteLine("Stand-in server: game on 127.0.0.1:7000 (normal) and :7001 (seasonal" + (SignIn.SeasonalOffline ? ", offline" : "") + "), sign-in on http://127.0.0.1:7080");
+        while (true) { Pump(); Thread.Sleep(15); }
+    }
+    public static void Pump()
+    {
+        lock (Session.All) foreach (var s in Session.All.ToArray()) { if (!s.Connected) { Session.All.Remove(s); continue; } s.Process(); }
+        Tick?.Invoke();
     }
     public static event Action Tick;
     public static event Action<Session> Entered;
     public static void Enter(Session s) => Entered?.Invoke(s);
     public static readonly List<Library.SystemModels.MapInfo> Maps = new() { new() { Index = 1, FileName = "0", Description = "Bichon Province", Width = 80, Height = 80, Weather = Weather.Auto, WeatherClimate = WeatherClimate.Temperate } };
 
-    static void Listen(int port, bool seasonal)
+    public static int Listen(int port, bool seasonal)
     {
         var listener = new TcpListener(IPAddress.Loopback, port); listener.Start();
         new Thread(() => { while (true) { var client = listener.AcceptTcpClient(); lock (Session.All) Session.All.Add(new Session(client, seasonal)); } }) { IsBackground = true }.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }
 
