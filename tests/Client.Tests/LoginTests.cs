@@ -50,6 +50,12 @@ public class LoginTests : IDisposable
     {
         Account("j2@mir.test");
         LogIn("j2@mir.test", "secret").YesButton.InvokeMouseClick();
+        Until(() => scene.RealmChoicePending ? CEnvir.SeasonTransferHost : null, server: false);
+        Assert.False(scene.LoginBox.Visible);
+        Server.SignIn.SeasonalOffline = true; // the realm closes before it takes the ticket: sign in again
+        Until(() => Box("Sign In", "not accepting sign-ins"));
+        Server.SignIn.SeasonalOffline = false;
+        LogIn("j2@mir.test", "secret").YesButton.InvokeMouseClick();
         var game = Until(() => DXControl.ActiveScene as GameScene);
         Assert.Equal("j2", game.User.Name);
         Assert.True(CEnvir.SeasonalRealm);

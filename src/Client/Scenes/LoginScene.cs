@@ -19,7 +19,7 @@ public sealed class LoginScene : DXScene
     public AccountDialog ActivationBox { get; }
     public AccountDialog RequestActivationBox { get; }
     DateTime nextConnect;
-    string transferHost;
+    string sentTicket;
 
     public LoginScene(Size size) : base(size)
     {
@@ -39,17 +39,18 @@ public sealed class LoginScene : DXScene
     public override void Process()
     {
         base.Process();
-        if (RealmLoginClient.Process(this) || CEnvir.Now < nextConnect) return;
+        bool handled = RealmLoginClient.Process(this);
+        if (RealmChoicePending) LoginBox.Visible = false;
+        if (handled || CEnvir.Now < nextConnect) return;
         nextConnect = CEnvir.Now.AddSeconds(2);
-        string host = string.IsNullOrEmpty(CEnvir.SeasonTransferHost) ? Config.IPAddress : CEnvir.SeasonTransferHost;
-        if (CEnvir.Connection?.Connected == true && host == transferHost) return;
-        if (RealmLoginClient.Enabled && host == Config.IPAddress && string.IsNullOrEmpty(CEnvir.SeasonTransferHost)) return;
+        bool transfer = !string.IsNullOrEmpty(CEnvir.SeasonTransferHost);
+        if (transfer ? sentTicket == CEnvir.PendingSeasonTransferToken : RealmLoginClient.Enabled || CEnvir.Connection?.Connected == true) return;
         try
         {
             CEnvir.Connection?.Disconnect();
-            CEnvir.Connection = new CConnection(host, string.IsNullOrEmpty(CEnvir.SeasonTransferHost) ? Config.Port : CEnvir.SeasonTransferPort); transferHost = host;
+            CEnvir.Connection = transfer ? new CConnection(CEnvir.SeasonTransferHost, CEnvir.SeasonTransferPort) : new CConnection(Config.IPAddress, Config.Port);
             if (ConnectionBox is DXLabel label) label.Text = "Connected.";
-            if (!string.IsNullOrEmpty(CEnvir.SeasonTransferHost)) CEnvir.Enqueue(new Login { Ticket = CEnvir.PendingSeasonTransferToken });
+            if (transfer) CEnvir.Enqueue(new Login { Ticket = sentTicket = CEnvir.PendingSeasonTransferToken });
         }
         catch (Exception ex) { CEnvir.Connection = null; CEnvir.Log("Connection failed: " + ex.Message, "Network"); }
     }
