@@ -69,18 +69,18 @@ public sealed class LoginDialog : DXWindow
     public bool LoginAttempted { get; set; }
     public LoginDialog(LoginScene scene)
     {
-        Parent = scene; TitleLabel.Text = "Log In"; CloseButton.Visible = false; Movable = false; SetClientSize(new Size(300, 150)); Centre();
+        Parent = scene; TitleLabel.Text = "Log In"; CloseButton.Visible = false; Movable = false; SetClientSize(new Size(410, 150)); Centre();
         new DXLabel { Parent = this, Text = "E-Mail", Location = new Point(ClientArea.X + 10, ClientArea.Y + 12) };
-        email = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 10), Size = new Size(200, 20) };
+        email = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 10), Size = new Size(310, 20) };
         new DXLabel { Parent = this, Text = "Password", Location = new Point(ClientArea.X + 10, ClientArea.Y + 42) };
-        password = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 40), Size = new Size(200, 20), Password = true };
+        password = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 40), Size = new Size(310, 20), Password = true };
         password.KeyDown += (_, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Enter) { e.Handled = true; Login(scene); } };
-        var login = new DXButton { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 70), Size = new Size(200, DefaultHeight + 4), Label = { Text = "Log In" } };
+        var login = new DXButton { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 70), Size = new Size(310, DefaultHeight + 4), Label = { Text = "Log In" } };
         login.MouseClick += (_, _) => Login(scene);
         int x = ClientArea.X + 5;
         foreach (var (text, box) in new[] { ("New Account", (Func<DXWindow>)(() => scene.AccountBox)), ("Change Password", () => scene.ChangeBox), ("Forgot Password", () => scene.RequestPasswordBox), ("Activation", () => scene.RequestActivationBox) })
         {
-            var link = new DXButton { Parent = this, Location = new Point(x, ClientArea.Y + 110), Size = new Size(70, DefaultHeight), Label = { Text = text } }; x += 73;
+            var link = new DXButton { Parent = this, Location = new Point(x, ClientArea.Y + 110), Size = new Size(100, DefaultHeight), Label = { Text = text } }; x += 102;
             link.MouseClick += (_, _) => { Visible = false; box().Visible = true; };
         }
     }
