@@ -21,7 +21,7 @@ public static class SignIn
     public static void Start(string prefix)
     {
         var listener = new HttpListener(); listener.Prefixes.Add(prefix); listener.Start();
-        new Thread(() => { while (true) Serve(listener.GetContext()); }) { IsBackground = true }.Start();
+        new Thread(() => { while (true) { var context = listener.GetContext(); try { Serve(context); } catch (Exception ex) { Console.WriteLine("Sign-in: " + ex.Message); } } }) { IsBackground = true }.Start();
     }
 
     static void Serve(HttpListenerContext context)
@@ -39,7 +39,7 @@ public static class SignIn
             };
             context.Response.StatusCode = reply == null ? 404 : 200;
         }
-        catch (JsonException) { reply = null; context.Response.StatusCode = 400; }
+        catch (Exception ex) when (ex is JsonException || ex is NullReferenceException) { reply = null; context.Response.StatusCode = 400; }
         byte[] data = Encoding.UTF8.GetBytes(reply == null ? "" : JsonSerializer.Serialize(reply, reply.GetType(), Web));
         context.Response.ContentType = "application/json";
         context.Response.OutputStream.Write(data, 0, data.Length); context.Response.Close();
