@@ -19,7 +19,7 @@ public sealed class LoginScene : DXScene
     public AccountDialog ActivationBox { get; }
     public AccountDialog RequestActivationBox { get; }
     DateTime nextConnect;
-    string transferHost;
+    string sentTicket;
 
     public LoginScene(Size size) : base(size)
     {
@@ -39,17 +39,18 @@ public sealed class LoginScene : DXScene
     public override void Process()
     {
         base.Process();
-        if (RealmLoginClient.Process(this) || CEnvir.Now < nextConnect) return;
+        bool handled = RealmLoginClient.Process(this);
+        if (RealmChoicePending) LoginBox.Visible = false;
+        if (handled || CEnvir.Now < nextConnect) return;
         nextConnect = CEnvir.Now.AddSeconds(2);
-        string host = string.IsNullOrEmpty(CEnvir.SeasonTransferHost) ? Config.IPAddress : CEnvir.SeasonTransferHost;
-        if (CEnvir.Connection?.Connected == true && host == transferHost) return;
-        if (RealmLoginClient.Enabled && host == Config.IPAddress && string.IsNullOrEmpty(CEnvir.SeasonTransferHost)) return;
+        bool transfer = !string.IsNullOrEmpty(CEnvir.SeasonTransferHost);
+        if (transfer ? sentTicket == CEnvir.PendingSeasonTransferToken : RealmLoginClient.Enabled || CEnvir.Connection?.Connected == true) return;
         try
         {
             CEnvir.Connection?.Disconnect();
-            CEnvir.Connection = new CConnection(host, string.IsNullOrEmpty(CEnvir.SeasonTransferHost) ? Config.Port : CEnvir.SeasonTransferPort); transferHost = host;
+            CEnvir.Connection = transfer ? new CConnection(CEnvir.SeasonTransferHost, CEnvir.SeasonTransferPort) : new CConnection(Config.IPAddress, Config.Port);
             if (ConnectionBox is DXLabel label) label.Text = "Connected.";
-            if (!string.IsNullOrEmpty(CEnvir.SeasonTransferHost)) CEnvir.Enqueue(new Login { Ticket = CEnvir.PendingSeasonTransferToken });
+            if (transfer) CEnvir.Enqueue(new Login { Ticket = sentTicket = CEnvir.PendingSeasonTransferToken });
         }
         catch (Exception ex) { CEnvir.Connection = null; CEnvir.Log("Connection failed: " + ex.Message, "Network"); }
     }
@@ -68,18 +69,18 @@ public sealed class LoginDialog : DXWindow
     public bool LoginAttempted { get; set; }
     public LoginDialog(LoginScene scene)
     {
-        Parent = scene; TitleLabel.Text = "Log In"; CloseButton.Visible = false; Movable = false; SetClientSize(new Size(300, 150)); Centre();
+        Parent = scene; TitleLabel.Text = "Log In"; CloseButton.Visible = false; Movable = false; SetClientSize(new Size(410, 150)); Centre();
         new DXLabel { Parent = this, Text = "E-Mail", Location = new Point(ClientArea.X + 10, ClientArea.Y + 12) };
-        email = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 10), Size = new Size(200, 20) };
+        email = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 10), Size = new Size(310, 20) };
         new DXLabel { Parent = this, Text = "Password", Location = new Point(ClientArea.X + 10, ClientArea.Y + 42) };
-        password = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 40), Size = new Size(200, 20), Password = true };
+        password = new DXTextBox { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 40), Size = new Size(310, 20), Password = true };
         password.KeyDown += (_, e) => { if (e.KeyCode == System.Windows.Forms.Keys.Enter) { e.Handled = true; Login(scene); } };
-        var login = new DXButton { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 70), Size = new Size(200, DefaultHeight + 4), Label = { Text = "Log In" } };
+        var login = new DXButton { Parent = this, Location = new Point(ClientArea.X + 90, ClientArea.Y + 70), Size = new Size(310, DefaultHeight + 4), Label = { Text = "Log In" } };
         login.MouseClick += (_, _) => Login(scene);
         int x = ClientArea.X + 5;
         foreach (var (text, box) in new[] { ("New Account", (Func<DXWindow>)(() => scene.AccountBox)), ("Change Password", () => scene.ChangeBox), ("Forgot Password", () => scene.RequestPasswordBox), ("Activation", () => scene.RequestActivationBox) })
         {
-            var link = new DXButton { Parent = this, Location = new Point(x, ClientArea.Y + 110), Size = new Size(70, DefaultHeight), Label = { Text = text } }; x += 73;
+            var link = new DXButton { Parent = this, Location = new Point(x, ClientArea.Y + 110), Size = new Size(100, DefaultHeight), Label = { Text = text } }; x += 102;
             link.MouseClick += (_, _) => { Visible = false; box().Visible = true; };
         }
     }
