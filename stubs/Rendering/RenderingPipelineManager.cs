@@ -67,7 +67,10 @@ public static class RenderingPipelineManager
         if (colour.ToArgb() == Color.White.ToArgb()) { Graphics.DrawImage(texture.Image, destination, source, GraphicsUnit.Pixel); return; }
         using var attributes = new ImageAttributes();
         attributes.SetColorMatrix(new ColorMatrix { Matrix00 = colour.R / 255F, Matrix11 = colour.G / 255F, Matrix22 = colour.B / 255F, Matrix33 = colour.A / 255F });
-        Graphics.DrawImage(texture.Image, Rectangle.Round(destination), source.X, source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
+        // libgdiplus recolours the whole image for every tinted draw: tint only the part drawn (atlas sprites).
+        bool part = source.Size != texture.Image.Size && source.Width > 0 && source.Height > 0 && new Rectangle(Point.Empty, texture.Image.Size).Contains(source);
+        using var image = part ? texture.Image.Clone(source, PixelFormat.Format32bppArgb) : null;
+        Graphics.DrawImage(image ?? texture.Image, Rectangle.Round(destination), part ? 0 : source.X, part ? 0 : source.Y, source.Width, source.Height, GraphicsUnit.Pixel, attributes);
     }
 
     public static void DrawWeatherTerrain(RenderTexture texture, Rectangle source, RectangleF destination, Color colour, Vector4 weather, Vector4 field, float sand)
