@@ -93,6 +93,8 @@ public sealed class CConnection : Connection
                 CEnvir.SeasonTransferHost = null; WorldWeatherClock.Sync(g.ServerUtcMilliseconds);
                 var old = DXControl.ActiveScene; DXControl.ActiveScene = new GameScene(old.Size, g); old.Dispose(); break;
             case S.ChatMessage c: GameScene.Game?.ReceiveChat(c.Text, c.Type); break;
+            case S.ObjectMove m: GameScene.Game?.MapControl.MoveObject(m.ObjectID, m.Location); break;
+            case S.WorldWeather w: WorldWeatherClock.Sync(w.ServerUtcMilliseconds); GameScene.Game?.MapControl.Weather.SetOverride(w.Override, w.OverrideUntilUtcMilliseconds); break;
         }
     }
 }

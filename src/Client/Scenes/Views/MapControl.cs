@@ -1,5 +1,6 @@
 using System.Drawing;
 using Client.Controls;
+using Client.Envir;
 using Client.Models;
 using Library;
 using Library.SystemModels;
@@ -24,6 +25,9 @@ public sealed class MapControl : DXControl
     public int Height { get; private set; }
     public MapInfo MapInfo { get; private set; }
     public List<MapObject> Objects { get; } = new();
+    public WorldWeatherRenderer Weather { get; } = new();
+    RenderTexture floor;
+    double weatherTime;
 
     public MapControl(GameScene scene)
     {
@@ -37,6 +41,32 @@ public sealed class MapControl : DXControl
         MapInfo = info; Width = Math.Max(1, info?.Width ?? 100); Height = Math.Max(1, info?.Height ?? 100);
         Cells = new Cell[Width, Height];
         for (int x = 0; x < Width; x++) for (int y = 0; y < Height; y++) Cells[x, y] = new Cell { BackImage = 1 };
+        Weather.Reset(info);
+    }
+
+    public void MoveObject(uint id, Point location)
+    {
+        var o = Objects.FirstOrDefault(x => x.ObjectID == id); if (o == null) return;
+        Weather.TrackMove(o, o.CurrentLocation, location, WorldWeatherClock.Seconds); o.CurrentLocation = location;
+    }
+
+    // Weather animates at the renderer's own refresh rate; its sounds follow the clock every frame.
+    public override void Process()
+    {
+        base.Process();
+        double seconds = WorldWeatherClock.Seconds;
+        Weather.Update(this, seconds);
+        if (Weather.ShouldRefresh(seconds)) weatherTime = seconds;
+    }
+
+    // The floor layer is a screen-sized placeholder texture of plain ground, filled once.
+    static RenderTexture GroundTexture(Size size)
+    {
+        var texture = RenderingPipelineManager.CreateTexture(size);
+        using var bits = RenderingPipelineManager.LockTexture(texture, TextureLockMode.WriteOnly);
+        int[] row = Enumerable.Repeat(Color.FromArgb(46, 58, 38).ToArgb(), size.Width).ToArray();
+        for (int y = 0; y < size.Height; y++) System.Runtime.InteropServices.Marshal.Copy(row, 0, bits.DataPointer + y * bits.Pitch, row.Length);
+        return texture;
     }
 
     public Point ScreenPoint(Point tile) => new((tile.X - User.CurrentLocation.X + OffSetX) * Globals.CellWidth + PixelOffsetX, (tile.Y - User.CurrentLocation.Y + OffSetY) * Globals.CellHeight + PixelOffsetY);
@@ -44,11 +74,21 @@ public sealed class MapControl : DXControl
     protected override void DrawControl()
     {
         if (User == null) return;
-        RenderingPipelineManager.FillRectangle(DisplayArea, Color.FromArgb(46, 58, 38));
+        if (!floor.IsValid) floor = GroundTexture(Size);
+        Weather.DrawTerrainFloor(this, floor, new Rectangle(Point.Empty, Size), DisplayArea, weatherTime);
+        Weather.DrawGround(this, weatherTime);
         foreach (var o in Objects.Concat(new[] { User }).Where(o => o.Visible && !o.Dead))
         {
             var p = ScreenPoint(o.CurrentLocation);
             RenderingPipelineManager.FillRectangle(new Rectangle(p.X + 12, p.Y - 16, 24, 40), o == User ? Color.SteelBlue : Color.IndianRed);
         }
+        Weather.DrawSky(this, weatherTime);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        Weather.Dispose();
+        if (floor.IsValid) { RenderingPipelineManager.ReleaseTexture(floor); floor = default; }
+        base.Dispose(disposing);
     }
 }
