@@ -103,6 +103,7 @@ public sealed class CConnection : Connection
             case S.ObjectMonster m: GameScene.Game?.MapControl.AddObject(new Client.Models.MonsterObject { ObjectID = m.ObjectID, Name = m.Name, CurrentLocation = m.Location }); break;
             case S.ObjectMove m: GameScene.Game?.MapControl.MoveObject(m.ObjectID, m.Location); break;
             case S.ObjectRemove r: GameScene.Game?.MapControl.RemoveObject(r.ObjectID); break;
+            case S.WorldWeather w: WorldWeatherClock.Sync(w.ServerUtcMilliseconds); GameScene.Game?.MapControl.Weather.SetOverride(w.Override, w.OverrideUntilUtcMilliseconds); break;
         }
     }
 }
