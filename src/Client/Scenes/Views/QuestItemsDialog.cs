@@ -46,6 +46,7 @@ public sealed class QuestItemsDialog:DXImageControl
             grid.Grid[slot].MouseLeave+=(_,_)=>ShowProgress(-1);
         }
         progress=FooterLabel(351,Constants.PrimaryColour);quest=FooterLabel(369,Color.Silver);
+        if(Config.ClassicHudEnabled)ApplyObsidianStyle(close,title);
         RefreshItems();
     }
     private void ApplyObsidianStyle(DXButton close,DXLabel title)
