@@ -145,10 +145,10 @@ public class DXComboBox : DXControl
 
 public class DXTabControl : DXControl
 {
-    DXTab selected;
+    DXTab selected; DXControl background;
     public const int TabHeight = 20;
     public List<DXButton> TabButtons { get; } = new();
-    public DXControl BackgroundLayer { get; set; }
+    public DXControl BackgroundLayer { get => background; set { background = value; TabsChanged(); } }
     public DXTab SelectedTab { get => selected; set { if (selected == value) return; selected = value; TabsChanged(); SelectedTabChanged?.Invoke(this, EventArgs.Empty); } }
     public event EventHandler<EventArgs> SelectedTabChanged;
     public DXTabControl() { SizeChanged += (_, _) => TabsChanged(); }
@@ -156,7 +156,8 @@ public class DXTabControl : DXControl
     {
         int x = 0;
         foreach (var button in TabButtons) { button.Location = new Point(x, 0); x += button.Size.Width + 1; }
-        foreach (var tab in Controls.OfType<DXTab>()) { tab.Location = new Point(0, TabHeight); tab.Size = new Size(Size.Width, Math.Max(0, Size.Height - TabHeight)); tab.Visible = tab == selected; if (!tab.TabButton.ObsidianFlat) tab.TabButton.ButtonType = tab == selected ? ButtonType.TabSelected : ButtonType.TabUnselected; }
+        int top = background == null ? TabHeight : 30, bottom = background == null ? 0 : 36; // the Obsidian layer has a 30 px tab band and a 36 px input bar
+        foreach (var tab in Controls.OfType<DXTab>()) { tab.Location = new Point(0, top); tab.Size = new Size(Size.Width, Math.Max(0, Size.Height - top - bottom)); tab.Visible = tab == selected; if (!tab.TabButton.ObsidianFlat) tab.TabButton.ButtonType = tab == selected ? ButtonType.TabSelected : ButtonType.TabUnselected; }
     }
 }
 

@@ -29,6 +29,7 @@ public class DXWindow : DXControl
         SizeChanged += (_, _) => CloseButton.Location = new Point(Size.Width - 26, 6);
         Size = new Size(300, 200);
     }
+    public override void OnVisibleChanged(bool oValue, bool nValue) { base.OnVisibleChanged(oValue, nValue); if (nValue && Sort) BringToFront(); }
     public void SetClientSize(Size clientSize) => Size = new Size(clientSize.Width + Side * 2, clientSize.Height + Top + Bottom + (HasFooter ? Footer : 0));
     protected override void DrawControl()
     {

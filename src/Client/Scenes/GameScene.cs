@@ -63,6 +63,7 @@ public sealed class GameScene : DXScene
     public void RestoreLegacyHudLocations()
     {
         void Place(DXControl c, string key) => c.Location = ClassicHudLayout.Default(key, Size, c.Size);
+        foreach (var window in Controls.OfType<GameWindow>().ToArray()) window.RestoreNativeStyle();
         Place(BuffBox, "buffs"); Place(DebuffBox, "debuffs"); Place(GroupHealthBox, "group"); Place(MiniMapBox, "map"); Place(QuestTrackerBox, "objectives"); Place(MagicBarBox, "skills");
         Place(BeltBox, "belt"); Place(ItemHotbar2, "items2"); Place(ItemHotbar3, "items3"); Place(MenuBox, "menu"); Place(MainPanel, "experience");
         foreach (var host in ChatTab.Tabs.Select(t => t.Parent).Distinct()) { host.Size = new Size(400, 200); Place(host, "chat"); }

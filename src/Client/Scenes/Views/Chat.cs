@@ -74,10 +74,10 @@ public sealed class ChatTextBox : DXControl
     }
     string Prefix => Mode switch { ChatMode.Group => "!!", ChatMode.Guild => "!~", ChatMode.Shout => "!", ChatMode.Global => "!@", _ => "" };
     public void OpenChat() { Visible = true; input.SetFocus(); }
-    public void AttachTo(DXTabControl host) { ObsidianHost = host; Parent = host; Location = new Point(100, host.Size.Height - 31); Size = new Size(Math.Max(80, host.Size.Width - 144), 24); input.Size = new Size(Size.Width - 62, 20); Visible = false; }
+    public void AttachTo(DXTabControl host) { ObsidianHost = host; Parent = host; Location = new Point(100, host.Size.Height - 31); Size = new Size(Math.Max(80, host.Size.Width - 144), 24); ChatModeButton.Visible = false; input.Location = new Point(0, 2); input.Size = new Size(Size.Width, 20); Visible = false; }
     public void RestoreNativeStyle()
     {
-        ObsidianHost = null; Parent = GameScene.Game; Visible = true; var host = ChatTab.Tabs.FirstOrDefault()?.Parent;
+        ObsidianHost = null; Parent = GameScene.Game; Visible = ChatModeButton.Visible = true; input.Location = new Point(62, 0); var host = ChatTab.Tabs.FirstOrDefault()?.Parent;
         if (host != null) { Size = new Size(host.Size.Width, 20); input.Size = new Size(Size.Width - 62, 20); Location = new Point(host.Location.X, host.Location.Y + host.Size.Height); }
     }
     public override void Process() { base.Process(); if (ObsidianHost != null) Visible = FocusControl == input; }

@@ -8,21 +8,30 @@ namespace Client.Scenes.Views;
 
 public class GameWindow : DXWindow
 {
+    const int ObsidianHeader = 52;
     ObsidianCanvas art; ObsidianButton close;
     public GameWindow(string title, Size client) { Parent = GameScene.Game; TitleLabel.Text = title; SetClientSize(client); Visible = false; Location = new Point(Math.Max(0, (Parent.Size.Width - Size.Width) / 2), 120); }
     protected DXLabel Text(int x, int y, int w, int h) => new() { Parent = this, AutoSize = false, Location = new Point(ClientArea.X + x, ClientArea.Y + y), Size = new Size(w, h), IsControl = false };
     public void ApplyObsidianStyle()
     {
         if (ObsidianChrome && art != null && art.Visible) return;
+        if (art?.Visible != true) Shift(ObsidianHeader);
         ObsidianChrome = true; TitleLabel.Visible = false;
         art ??= ObsidianWindowSkin.Frame(this, TitleLabel.Text, "ADVENTURER");
         close ??= ObsidianWindowSkin.Close(this, CloseButton);
         art.Visible = close.Visible = true; CloseButton.Visible = false;
+        if (Parent != null) Location = ClassicUiTheme.Clamp(Location, Size, Parent.Size);
     }
     public virtual void RestoreNativeStyle()
     {
-        ObsidianChrome = false; TitleLabel.Visible = CloseButton.Visible = DrawTexture = Border = true;
-        if (art != null) art.Visible = close.Visible = false;
+        ObsidianChrome = false; if (art?.Visible != true) return;
+        TitleLabel.Visible = CloseButton.Visible = DrawTexture = Border = true; art.Visible = close.Visible = false; Shift(-ObsidianHeader);
+    }
+    // The Obsidian header is taller than the native title bar: the box's own controls move below it.
+    void Shift(int dy)
+    {
+        foreach (var c in Controls.Where(c => c != art && c != close && c != TitleLabel && c != CloseButton)) c.Location = new Point(c.Location.X, c.Location.Y + dy);
+        Size = new Size(Size.Width, Size.Height + dy);
     }
 }
 
