@@ -28,7 +28,6 @@ public class HudTests
             var hud = scene.ClassicHud;
             Assert.False(scene.MainPanel.Visible);
             Assert.True(hud.Panels["dock"].Visible && hud.Panels["player"].Visible);
-            RenderingPipelineManagerSave("hud.png");
 
             var attack = hud.Panels["dock"].Controls.First(c => c.Hint == "Change attack mode");
             var next = (AttackMode)(((byte)scene.User.AttackMode + 1) % 5);
@@ -60,7 +59,6 @@ public class HudTests
             var request = peer.Wait<C.LivingSeasonRequest>(); Assert.Equal(("story", "view"), (request.Tab, request.Action));
             peer.Deliver(new S.LivingSeasonStatus { Tab = "story", Text = "Story 1\n\nThe pack gathers.\n\nWolves slain 3/10", Entries = new() { new AtlasEntry { Index = 0, Name = "Story 1" } } });
             Assert.False(scene.Controls.OfType<LivingSeasonClient.LivingSeasonWindow>().Any()); Assert.Equal(1, journal.ProgressCount); Assert.EndsWith("Wolves slain 3/10", journal.DisplayedText);
-            RenderingPipelineManagerSave("journal.png");
             Assert.False(journal.Receive(new S.LivingSeasonStatus { Tab = "story", Text = "late" }));
             Assert.False(journal.Receive(new S.AtlasStatus { Tab = "home" }));
 
@@ -85,9 +83,6 @@ public class HudTests
             var dialog = scene.Controls.OfType<QuestItemsDialog>().Single(); Assert.True(dialog.Visible);
             var items = dialog.Controls.OfType<DXItemGrid>().Single().Grid.Select(c => c.Item).Where(i => i != null).ToArray();
             Assert.Equal(string.Join(",", counts), string.Join(",", items.Select(i => i.Count))); Assert.All(items, i => Assert.Equal(UserItemFlags.QuestItem, i.Flags));
-            if (counts.Length > 0) RenderingPipelineManagerSave("questitems.png");
         }
     }
-
-    static void RenderingPipelineManagerSave(string name) { CEnvir.GameLoop(); Shared.Rendering.RenderingPipelineManager.Frame.Save(Path.Combine("/tmp/hudshots", name)); }
 }
