@@ -53,7 +53,7 @@ public sealed class ChatTab : DXTab
     {
         base.DrawControl(); var shown = Shown.ToArray(); ScrollBar.MaxValue = shown.Length;
         var g = Shared.Rendering.RenderingPipelineManager.Graphics; using var font = new Font(Config.FontName, 8F);
-        for (int i = 0; i < Rows && ScrollBar.Value + i < shown.Length; i++) TextRenderer.DrawText(g, shown[ScrollBar.Value + i], font, new Point(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14), Color.White);
+        for (int i = 0; i < Rows && ScrollBar.Value + i < shown.Length; i++) TextRenderer.DrawText(g, shown[ScrollBar.Value + i], font, new Rectangle(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14, Size.Width - 22, 14), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
     protected override void Dispose(bool disposing) { Tabs.Remove(this); base.Dispose(disposing); }
 }

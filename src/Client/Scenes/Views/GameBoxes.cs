@@ -105,8 +105,8 @@ public sealed class BeltBox : GameWindow
         Visible = title == "Belt"; HasTitle = false; TitleLabel.Visible = CloseButton.Visible = false; Size = new Size(6 * 37 + 13, 50);
         grid = new DXItemGrid { Parent = this, Location = new Point(6, 6), GridSize = new Size(6, 1), GridPadding = 1, ReadOnly = true };
     }
-    public void ApplyObsidianLayout(int width) { ObsidianChrome = true; Size = new Size(Math.Min(width, grid.Size.Width + 12), 50); }
-    public override void RestoreNativeStyle() { base.RestoreNativeStyle(); TitleLabel.Visible = CloseButton.Visible = false; Size = new Size(6 * 37 + 13, 50); }
+    public void ApplyObsidianLayout(int width) { ObsidianChrome = true; grid.Location = Point.Empty; Size = new Size(Math.Min(width, grid.Size.Width), 36); } // the dock's belt row is 36 px high
+    public override void RestoreNativeStyle() { base.RestoreNativeStyle(); TitleLabel.Visible = CloseButton.Visible = false; grid.Location = new Point(6, 6); Size = new Size(6 * 37 + 13, 50); }
 }
 
 public sealed class BuffBox : GameWindow
