@@ -15,7 +15,7 @@ namespace Client.Tests;
 
 public class HudTests
 {
-    static void Click(DXScene scene, DXControl c) { var p = new Point(c.DisplayArea.X + 3, c.DisplayArea.Y + 3); scene.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0)); scene.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0)); }
+    static void Click(DXScene scene, DXControl c) { var p = new Point(c.DisplayArea.X + c.Size.Width / 2, c.DisplayArea.Y + c.Size.Height / 2); scene.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0)); scene.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0)); }
     static void Loop(int times = 3) { for (int i = 0; i < times; i++) CEnvir.GameLoop(); }
 
     [Fact]
@@ -29,6 +29,7 @@ public class HudTests
             Assert.False(scene.MainPanel.Visible);
             Assert.True(hud.Panels["dock"].Visible && hud.Panels["player"].Visible);
 
+            Click(scene, hud.Panels["dock"].Controls.First(c => c.Hint == "Inventory")); Assert.True(scene.InventoryBox.Visible);
             var attack = hud.Panels["dock"].Controls.First(c => c.Hint == "Change attack mode");
             var next = (AttackMode)(((byte)scene.User.AttackMode + 1) % 5);
             Click(scene, attack);
@@ -40,10 +41,10 @@ public class HudTests
             scene.MouseMove(new Point(from.X + 300, from.Y + 205));
             scene.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, from.X + 300, from.Y + 205, 0));
             var moved = player.Location; Assert.NotEqual(from, moved);
-            hud.Dispose();
 
-            var again = new ClassicHudController(scene); again.Process();
-            Assert.Equal(moved, again.Panels["player"].Location);
+            var (again, _) = TestGame.Enter(); Loop(); // the same character again: a new scene and controller
+            Assert.Equal(moved, again.ClassicHud.Panels["player"].Location);
+            Config.ClassicHudEnabled = false; Loop(); Assert.True(again.MainPanel.Visible); Assert.False(again.InventoryBox.ObsidianChrome);
         }
         finally { Config.ClassicHudEnabled = false; CEnvir.Session.UserDataRoot = old; Directory.Delete(root, true); }
     }
