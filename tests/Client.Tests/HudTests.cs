@@ -1,10 +1,10 @@
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
 using Client.Scenes;
 using Client.Scenes.Views;
-using System.Reflection;
 using Library;
 using Library.SystemModels;
 using Xunit;
