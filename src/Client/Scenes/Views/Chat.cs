@@ -53,7 +53,7 @@ public sealed class ChatTab : DXTab
     {
         base.DrawControl(); var shown = Shown.ToArray(); ScrollBar.MaxValue = shown.Length;
         var g = Shared.Rendering.RenderingPipelineManager.Graphics; using var font = new Font(Config.FontName, 8F);
-        for (int i = 0; i < Rows && ScrollBar.Value + i < shown.Length; i++) TextRenderer.DrawText(g, shown[ScrollBar.Value + i], font, new Point(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14), Color.White);
+        for (int i = 0; i < Rows && ScrollBar.Value + i < shown.Length; i++) TextRenderer.DrawText(g, shown[ScrollBar.Value + i], font, new Rectangle(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14, Size.Width - 22, 14), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
     protected override void Dispose(bool disposing) { Tabs.Remove(this); base.Dispose(disposing); }
 }
@@ -74,10 +74,10 @@ public sealed class ChatTextBox : DXControl
     }
     string Prefix => Mode switch { ChatMode.Group => "!!", ChatMode.Guild => "!~", ChatMode.Shout => "!", ChatMode.Global => "!@", _ => "" };
     public void OpenChat() { Visible = true; input.SetFocus(); }
-    public void AttachTo(DXTabControl host) { ObsidianHost = host; Parent = host; Location = new Point(100, host.Size.Height - 31); Size = new Size(Math.Max(80, host.Size.Width - 144), 24); input.Size = new Size(Size.Width - 62, 20); Visible = false; }
+    public void AttachTo(DXTabControl host) { ObsidianHost = host; Parent = host; Location = new Point(100, host.Size.Height - 31); Size = new Size(Math.Max(80, host.Size.Width - 144), 24); ChatModeButton.Visible = false; input.Location = new Point(0, 2); input.Size = new Size(Size.Width, 20); Visible = false; }
     public void RestoreNativeStyle()
     {
-        ObsidianHost = null; Parent = GameScene.Game; Visible = true; var host = ChatTab.Tabs.FirstOrDefault()?.Parent;
+        ObsidianHost = null; Parent = GameScene.Game; Visible = ChatModeButton.Visible = true; input.Location = new Point(62, 0); var host = ChatTab.Tabs.FirstOrDefault()?.Parent;
         if (host != null) { Size = new Size(host.Size.Width, 20); input.Size = new Size(Size.Width - 62, 20); Location = new Point(host.Location.X, host.Location.Y + host.Size.Height); }
     }
     public override void Process() { base.Process(); if (ObsidianHost != null) Visible = FocusControl == input; }
