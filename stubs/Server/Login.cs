@@ -1,6 +1,6 @@
 // Stand-in for the game server's login: accepts a ticket the stand-in sign-in service issued for this port's
 // realm, or e-mail + password of an activated account (classic mode); sends the map list and the account's one
-// character (made on first login). Non-command chat is echoed back to the sender. Not the real game server.
+// character (made on first login). Not the real game server.
 using Library;
 using Library.SystemModels;
 using C = Library.Network.ClientPackets;
@@ -14,7 +14,6 @@ static class LoginHandlers
     internal static void Register()
     {
         Game.On<C.Login>(Login);
-        Game.On<C.Chat>((s, p) => { if (s.Player != null) s.Enqueue(new S.ChatMessage { Text = $"{s.Player.Name}: {p.Text}", Type = MessageType.Normal }); });
     }
 
     static void Login(Session s, C.Login p)

@@ -11,17 +11,6 @@ using S = Library.Network.ServerPackets;
 
 namespace Server;
 
-public sealed partial class Player
-{
-    public Player()
-    {
-        Inventory[0] = Item(101, "Iron Sword", ItemType.Weapon); Inventory[1] = Item(102, "Gold Ring", ItemType.Ring);
-        Equipment[(int)EquipmentSlot.Weapon] = Item(103, "Bronze Axe", ItemType.Weapon); Equipment[(int)EquipmentSlot.Necklace] = Item(104, "Jade Necklace", ItemType.Necklace);
-        Companion = new ClientUserCompanion { Index = 1, Name = "Pip", Level = 11, Level3 = new Stats { [Stat.MinAC] = 1 } };
-    }
-    static ClientUserItem Item(int index, string name, ItemType type) => new(new ItemInfo { Index = index, ItemName = name, ItemType = type }, 1) { Index = index };
-}
-
 static class Npc
 {
     sealed class Quote { public string Token; public C.ForgeQuoteRequest Request; public long Cost; public DateTime Until; }

@@ -61,7 +61,7 @@ public static partial class Game
     }
 }
 
-public sealed partial class Player
+public sealed class Player
 {
     public string Name;
     public MirClass Class = MirClass.Warrior;
