@@ -32,7 +32,7 @@ namespace Client.Envir
                     window = new Journal();
                 }
                 window.Update(p.Text);
-                window.Visible = true; window.BringToFront();
+                window.Visible = true;
             });
         }
 

@@ -143,7 +143,7 @@ namespace Client.Envir
                 if (GameScene.Game?.ClassicHud?.Journal.Receive(packet) == true) return;
                 if (GameScene.Game == null) return;
                 if (window == null || window.IsDisposed || window.Parent != GameScene.Game) { window?.Dispose(); window = new AtlasWindow(); }
-                window.Update(packet); window.Visible = true; window.BringToFront();
+                window.Update(packet); window.Visible = true;
             });
         }
     }

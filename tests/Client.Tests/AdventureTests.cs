@@ -28,9 +28,7 @@ public class AdventureTests
         var r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("treasures", "view", 0, 0), (r.Tab, r.Action, r.Index, r.Page));
         Click(atlas, "Entries >");
         r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("home", "view", 1), (r.Tab, r.Action, r.Page));
-        peer.Deliver(new S.FrontierStatus { Tab = "professions" });
         peer.Deliver(new S.AtlasStatus { Tab = "treasures", Pages = 1, Selected = 3 });
-        Assert.Same(atlas, scene.Controls.Last()); // a reused window comes back over the one that asked for it
         Click(atlas, "Answer Clue"); Click(Window("Treasure Inscription"), "Answer 2");
         r = peer.Wait<C.AtlasRequest>(); Assert.Equal(("treasures", "answer", 3, 2), (r.Tab, r.Action, r.Index, r.Option));
     }

@@ -137,7 +137,7 @@ internal static class FrontierClient
         {
             if (GameScene.Game == null) return;
             if (window == null || window.IsDisposed || window.Parent != GameScene.Game) { window?.Dispose(); window = new FrontierWindow(); }
-            window.Update(p); window.Visible = true; window.BringToFront();
+            window.Update(p); window.Visible = true;
         });
         PacketExtensionRegistry.Register<CConnection, SkillPresetApplied>((_, p) =>
         {

@@ -28,7 +28,7 @@ namespace Client.Envir
                 if (GameScene.Game == null) return;
                 if (window == null || window.IsDisposed || !ReferenceEquals(window.Parent, GameScene.Game)) { window?.Dispose(); window = new LivingSeasonWindow(); }
                 window.Update(p);
-                window.Visible = true; window.BringToFront();
+                window.Visible = true;
             });
         }
         internal sealed class LivingSeasonWindow : DXWindow
