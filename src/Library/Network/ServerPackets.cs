@@ -73,7 +73,7 @@ public class AdventureStatus : Packet
     public string Text { get; set; }
 }
 
-public class AtlasStatus : Packet
+public abstract class PagedStatus : Packet
 {
     public string Tab { get; set; }
     public int Page { get; set; }
@@ -84,29 +84,11 @@ public class AtlasStatus : Packet
     public string Notice { get; set; }
 }
 
-public class LivingSeasonStatus : Packet
-{
-    public string Tab { get; set; }
-    public int Page { get; set; }
-    public int Pages { get; set; }
-    public int Selected { get; set; }
-    public List<AtlasEntry> Entries { get; set; } = [];
-    public string Text { get; set; }
-    public string Notice { get; set; }
-    public List<FrontierAction> Actions { get; set; } = [];
-}
+public class AtlasStatus : PagedStatus { }
 
-public class FrontierStatus : Packet
-{
-    public string Tab { get; set; }
-    public int Page { get; set; }
-    public int Pages { get; set; }
-    public int Selected { get; set; }
-    public List<AtlasEntry> Entries { get; set; } = [];
-    public string Text { get; set; }
-    public string Notice { get; set; }
-    public List<FrontierAction> Actions { get; set; } = [];
-}
+public class LivingSeasonStatus : PagedStatus { public List<FrontierAction> Actions { get; set; } = []; }
+
+public class FrontierStatus : PagedStatus { public List<FrontierAction> Actions { get; set; } = []; }
 
 public class DynastyStatus : Packet
 {
