@@ -11,12 +11,11 @@ namespace Client.Tests;
 
 public class AdventureTests
 {
-    static IEnumerable<DXControl> All(DXControl c) => c.Controls.SelectMany(x => new[] { x }.Concat(All(x)));
     static DXWindow Window(string title) => DXControl.ActiveScene.Controls.OfType<DXWindow>().Last(w => w.Visible && w.TitleLabel.Text == title);
-    static void Click(DXControl root, string text) => All(root).OfType<DXButton>().Last(b => b.Label.Text == text).InvokeMouseClick();
+    static void Click(DXControl root, string text) => TestGame.All(root).OfType<DXButton>().Last(b => b.Label.Text == text).InvokeMouseClick();
     static void Yes() => DXControl.ActiveScene.Controls.OfType<DXMessageBox>().Last().YesButton.InvokeMouseClick();
     static void Has(DXControl root, string part) { string text = Text(root); Assert.True(text.Contains(part), text); }
-    static string Text(DXControl root) => string.Join("\n", All(root).OfType<DXLabel>().Where(l => l.IsVisible).Select(l => l.Text));
+    static string Text(DXControl root) => string.Join("\n", TestGame.All(root).OfType<DXLabel>().Where(l => l.IsVisible).Select(l => l.Text));
 
     [Fact]
     public void J6_AtlasTabsPagingAndTreasureAnswer()
@@ -80,15 +79,15 @@ public class AdventureTests
         var (scene, peer) = TestGame.Enter();
         peer.Deliver(new S.DungeonEntranceOffer { InstanceIndex = 7, Name = "Crypt", ContractsEnabled = true, CanEnter = true, Gold = 2500, ConsumableLimit = 5 });
         var entrance = Window("Crypt");
-        All(entrance).OfType<DXListBoxItem>().First(i => Equals(i.Item, DungeonContract.Swift)).InvokeMouseClick();
+        TestGame.All(entrance).OfType<DXListBoxItem>().First(i => Equals(i.Item, DungeonContract.Swift)).InvokeMouseClick();
         Click(entrance, "Private Dungeon"); Yes();
         var e = peer.Wait<C.DungeonEntranceRequest>();
         Assert.Equal((7, false, true, 2500L, DungeonContract.Swift), (e.InstanceIndex, e.Shared, e.Confirm, e.ExpectedGold, e.Contract));
 
-        DXButton Claim(int credits) { peer.Deliver(new S.DungeonLootOffer { InstanceIndex = 7, Name = "Crypt", Credits = credits, Cost = 4, Items = new() { new() { Index = 2, Name = "Ring" } } }); return All(Window("Loot Goals — Crypt")).OfType<DXButton>().Single(b => b.Label.Text == "Claim Selected Item"); }
+        DXButton Claim(int credits) { peer.Deliver(new S.DungeonLootOffer { InstanceIndex = 7, Name = "Crypt", Credits = credits, Cost = 4, Items = new() { new() { Index = 2, Name = "Ring" } } }); return TestGame.All(Window("Loot Goals — Crypt")).OfType<DXButton>().Single(b => b.Label.Text == "Claim Selected Item"); }
         Assert.False(Claim(3).Enabled);
         var claim = Claim(4); Assert.True(claim.Enabled);
-        All(claim.Parent).OfType<DXListBoxItem>().Single().InvokeMouseClick(); claim.InvokeMouseClick(); Yes();
+        TestGame.All(claim.Parent).OfType<DXListBoxItem>().Single().InvokeMouseClick(); claim.InvokeMouseClick(); Yes();
         var l = peer.Wait<C.DungeonLootRequest>(); Assert.Equal((7, 2, true), (l.InstanceIndex, l.ItemIndex, l.Claim));
 
         peer.Deliver(new S.DeathRecap { Lines = Enumerable.Range(1, 8).Select(i => "hit " + i).ToList() });

@@ -11,9 +11,8 @@ namespace Client.Tests;
 
 public class NpcTests
 {
-    static IEnumerable<DXControl> All(DXControl c) => c.Controls.SelectMany(x => new[] { x }.Concat(All(x)));
-    static DXButton Button(DXControl c, string text) => All(c).OfType<DXButton>().First(b => b.Label.Text == text);
-    static bool Shows(DXControl c, string text) => All(c).OfType<DXLabel>().Any(l => l.IsVisible && l.Text == text);
+    static DXButton Button(DXControl c, string text) => TestGame.All(c).OfType<DXButton>().First(b => b.Label.Text == text);
+    static bool Shows(DXControl c, string text) => TestGame.All(c).OfType<DXLabel>().Any(l => l.IsVisible && l.Text == text);
     static ClientUserItem Item(int index, string name, ItemType type) => new(new ItemInfo { Index = index, ItemName = name, ItemType = type }, 1) { Index = index };
 
     [Fact]
@@ -57,7 +56,7 @@ public class NpcTests
         var offers = new List<ClientCompanionSkillOffer> { new() { Level = 3, StatType = Stat.MinAC, MaxAmount = 1 }, new() { Level = 5, StatType = Stat.MaxHP, MaxAmount = 25 } };
         peer.Deliver(new S.CompanionSkillShop { Index = 4, CompanionLevel = 6, Offers = offers });
         var buy = Button(dialog, "Buy Skill");
-        All(dialog).OfType<DXNumberBox>().Single().Value = 3;
+        TestGame.All(dialog).OfType<DXNumberBox>().Single().Value = 3;
         buy.InvokeMouseClick(); scene.Controls.OfType<DXMessageBox>().Last().YesButton.InvokeMouseClick();
         var bought = peer.Wait<C.CompanionSkillShop>(p => p.Purchase);
         Assert.Equal((4, 5, Stat.MaxHP, 3, CompanionSkillPurchaseRules.Price(5, 25, 3)), (bought.Index, bought.Level, bought.StatType, bought.Amount, bought.ExpectedPrice));
@@ -79,10 +78,10 @@ public class NpcTests
         peer.Deliver(new S.SeasonLegacyPage { Fallen = true, Page = 0, Total = 9, PageCount = 2, Entries = { armed, bare } });
         var dialog = scene.Controls.OfType<SeasonLegacyDialog>().Single();
         Assert.True(Shows(dialog, "THE FALLEN   /   9 remembered")); Assert.True(Shows(dialog, "1 / 2"));
-        Assert.Equal(2, All(dialog).OfType<DXLabel>().Count(l => l.IsVisible && l.Text.StartsWith("Season ") && l.Text.Contains("Rebirth")));
+        Assert.Equal(2, TestGame.All(dialog).OfType<DXLabel>().Count(l => l.IsVisible && l.Text.StartsWith("Season ") && l.Text.Contains("Rebirth")));
         Assert.True(Shows(dialog, "Fell to Oma Warrior")); Assert.False(Shows(dialog, "Outfit unavailable\n\nThis character fell before\nequipment snapshots were recorded."));
-        Assert.Single(All(dialog), c => c.IsVisible && c.Hint?.StartsWith("Iron Sword\nWeapon • Common") == true && c.Hint.Contains("MaxDC: +5"));
-        All(dialog).OfType<DXLabel>().First(l => l.Text == "Brenna").Parent.InvokeMouseClick();
+        Assert.Single(TestGame.All(dialog), c => c.IsVisible && c.Hint?.StartsWith("Iron Sword\nWeapon • Common") == true && c.Hint.Contains("MaxDC: +5"));
+        TestGame.All(dialog).OfType<DXLabel>().First(l => l.Text == "Brenna").Parent.InvokeMouseClick();
         Assert.True(Shows(dialog, "Fell to Zuma Guardian")); Assert.True(Shows(dialog, "Outfit unavailable\n\nThis character fell before\nequipment snapshots were recorded."));
         Button(dialog, "Next").InvokeMouseClick();
         var next = peer.Wait<C.SeasonLegacyPageRequest>(); Assert.Equal((true, 1), (next.Fallen, next.Page));

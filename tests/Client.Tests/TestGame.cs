@@ -48,6 +48,7 @@ sealed class TestPeer : Connection
 
 static class TestGame
 {
+    public static IEnumerable<DXControl> All(DXControl c) => c.Controls.SelectMany(x => new[] { x }.Concat(All(x)));
     public static readonly MapInfo Map = new() { Index = 1, Description = "Test Field", Width = 60, Height = 60, Weather = Weather.None };
 
     public static S.StartGame Start() => new()
