@@ -31,9 +31,11 @@ static class Adventures
         Game.On<C.DynastyRequest>((s, p) =>
         {
             if (p.Action == "challenge") s.Player.State["dynasty.challenges"] = (DynastyChallenge)p.Value;
-            if (p.Action == "reward" && p.Value == 1) s.Player.State["loot.credits"] = Get(s, "loot.credits", 6) + 5;
+            int? taken = Get<int?>(s, "dynasty.reward", null); string result = p.Action != "reward" ? "" : taken != null ? $"Today's reward was already taken: {taken}.\n" : $"You chose reward {p.Value}.\n";
+            if (p.Action == "reward" && taken == null) s.Player.State["dynasty.reward"] = p.Value;
+            if (p.Action == "reward" && taken == null && p.Value == 1) s.Player.State["loot.credits"] = Get(s, "loot.credits", 6) + 5;
             DynastyChallenge challenges = Get(s, "dynasty.challenges", DynastyChallenge.None);
-            s.Enqueue(new S.DynastyStatus { Challenges = challenges, Text = $"The Fallen Dynasty — {p.Action} {p.Value}\nChallenges: {challenges}\n\n{Lines("Citadel ward", 16)}" });
+            s.Enqueue(new S.DynastyStatus { Challenges = challenges, Text = $"The Fallen Dynasty — {p.Action} {p.Value}\n{result}Challenges: {challenges}\n\n{Lines("Citadel ward", 16)}" });
         });
         Game.On<C.FrontierRequest>((s, p) =>
         {
@@ -55,10 +57,10 @@ static class Adventures
         });
         Game.On<C.DungeonEntranceRequest>((s, p) =>
         {
-            string message = p.Shared ? "You join the shared Sunken Crypt." : p.ExpectedGold != EntryGold ? "The price changed; nothing was taken." : s.Player.Gold < EntryGold ? "You cannot afford the entry." : null;
+            string message = p.Shared ? "You join the shared Sunken Crypt." : Get(s, "dungeon.entered", false) ? "You rejoin your private run for free." : p.ExpectedGold != EntryGold ? "The price changed; nothing was taken." : s.Player.Gold < EntryGold ? "You cannot afford the entry." : null;
             if (message == null)
             {
-                s.Player.Gold -= EntryGold; s.Player.State["dungeon.contract"] = p.Contract; s.Player.State["dungeon.entered"] = true;
+                s.Spend(EntryGold); s.Player.State["dungeon.contract"] = p.Contract; s.Player.State["dungeon.entered"] = true;
                 message = $"Private run under {AdventureRules.ContractName(p.Contract)}: paid {EntryGold:N0} gold.";
             }
             s.Enqueue(Loot(s, p.InstanceIndex, message));

@@ -52,6 +52,8 @@ static class LoginHandlers
         Game.Enter(s);
     }
 
+    static int itemIndex;
+
     static Player NewPlayer(string email)
     {
         ItemInfo Item(int index, string name, ItemType type) => new() { Index = index, ItemName = name, ItemType = type, Image = index };
@@ -63,6 +65,7 @@ static class LoginHandlers
         player.Inventory[0] = new(Item(4, "Health Potion", ItemType.Consumable), 20);
         player.Inventory[1] = new(Item(5, "Mana Potion", ItemType.Consumable), 10);
         player.Inventory[2] = new(pelt, 3) { Flags = UserItemFlags.QuestItem };
+        foreach (ClientUserItem item in player.Equipment.Concat(player.Inventory).Where(i => i != null)) item.Index = Interlocked.Increment(ref itemIndex);
         player.Magics.AddRange(new[] { "Slaying", "Thrusting", "Half Moon" }.Select((name, i) => new ClientUserMagic { Info = new MagicInfo { Index = i + 1, Name = name, Icon = i }, Level = 3 - i, Set1Key = SpellKey.Spell1 + i }));
         player.Companion = new ClientUserCompanion { Index = 1, Name = "Puppy", Level = 7, Level3 = new Stats { [Stat.MaxHP] = 50 } };
         player.Quests.Add(new ClientUserQuest { QuestName = "Wolf Hunt", Items = { new QuestItemRequirement { Item = pelt, Count = 3, Required = 10 } } });

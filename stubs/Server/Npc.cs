@@ -51,7 +51,7 @@ static class Npc
                 : item?.Index != quote.Request.ItemIndex ? "The item is no longer in that slot." : pl.Gold < quote.Cost ? $"You need {quote.Cost:N0} gold." : null;
             pl.State.Remove("forge");
             if (error != null) { s.Enqueue(new S.ForgeFinished { Message = error }); return; }
-            pl.Gold -= quote.Cost;
+            s.Spend(quote.Cost);
             if (quote.Request.Operation == ForgeOperation.Accessory) item.AccessoryWorkRank++; else item.MasterworkRank++;
             s.Enqueue(new S.ForgeFinished { Item = item, Target = quote.Request.Target, Message = $"{item.Info.ItemName} forged with {quote.Request.Choice} for {quote.Cost:N0} gold ({pl.Gold:N0} left)." });
         });
@@ -73,7 +73,7 @@ static class Npc
                     : price == 0 || price != p.ExpectedPrice ? $"The price is {price:N0} gold, not {p.ExpectedPrice:N0}." : pl.Gold < price ? $"You need {price:N0} gold; you have {pl.Gold:N0}." : null;
                 if (reply.Message == null)
                 {
-                    pl.Gold -= price; slot.SetValue(c, reply.PurchasedStats = new Stats { [p.StatType] = p.Amount }); reply.Purchased = true;
+                    s.Spend(price); slot.SetValue(c, reply.PurchasedStats = new Stats { [p.StatType] = p.Amount }); reply.Purchased = true;
                     reply.Message = $"{c.Name} learned {p.StatType} +{p.Amount} at level {p.Level} for {price:N0} gold ({pl.Gold:N0} left).";
                 }
             }
@@ -83,7 +83,7 @@ static class Npc
                 long price = stat == null ? 0 : CompanionSkillPurchaseRules.ResetPrice(p.Level, offers.FirstOrDefault(x => x.Level == p.Level && x.StatType == stat)?.MaxAmount ?? 1);
                 reply.Message = stat == null ? $"The level {p.Level} slot is empty." : price != p.ExpectedPrice ? $"The reset price is {price:N0} gold, not {p.ExpectedPrice:N0}."
                     : pl.Gold < price ? $"You need {price:N0} gold; you have {pl.Gold:N0}." : null;
-                if (reply.Message == null) { pl.Gold -= price; slot.SetValue(c, null); reply.Reset = true; reply.Message = $"The level {p.Level} {stat} bonus was removed for {price:N0} gold ({pl.Gold:N0} left)."; }
+                if (reply.Message == null) { s.Spend(price); slot.SetValue(c, null); reply.Reset = true; reply.Message = $"The level {p.Level} {stat} bonus was removed for {price:N0} gold ({pl.Gold:N0} left)."; }
             }
             s.Enqueue(reply);
         });

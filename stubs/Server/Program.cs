@@ -17,6 +17,7 @@ public sealed class Session : Connection
     public string Account;
     public Player Player;
     public Session(TcpClient client, bool seasonal) : base(client) => Seasonal = seasonal;
+    public void Spend(long gold) { Player.Gold -= gold; Enqueue(new S.GoldChanged { Gold = Player.Gold }); }
     protected override void ProcessPacket(Packet p)
     {
         Console.WriteLine($"{Account ?? "?"} -> {p.GetType().Name}");

@@ -35,6 +35,7 @@ public class NpcTests
         Assert.Equal("t1", peer.Wait<C.ForgeCommit>().Token);
         Thread.Sleep(200); peer.Process(); Assert.Empty(peer.Sent.OfType<C.ForgeCommit>());
         var forged = Item(7, "Sword", ItemType.Weapon); forged.MasterworkRank = 1;
+        peer.Deliver(new S.GoldChanged { Gold = 45000 }); Assert.Equal(45000, scene.User.Gold.Amount);
         peer.Deliver(new S.ForgeFinished { Item = forged, Target = new CellLinkInfo { GridType = GridType.Inventory, Slot = 2 }, Message = "Forged." });
         Assert.Equal(1, scene.InventoryBox.Grid.Grid[2].Item.MasterworkRank); Assert.Same(scene.InventoryBox.Grid.Grid[2].Item, scene.Inventory[2]); Assert.True(Shows(forge, "Forged."));
         var axe = Item(8, "Axe", ItemType.Weapon); axe.MasterworkRank = 2;
@@ -60,10 +61,10 @@ public class NpcTests
         buy.InvokeMouseClick(); scene.Controls.OfType<DXMessageBox>().Last().YesButton.InvokeMouseClick();
         var bought = peer.Wait<C.CompanionSkillShop>(p => p.Purchase);
         Assert.Equal((4, 5, Stat.MaxHP, 3, CompanionSkillPurchaseRules.Price(5, 25, 3)), (bought.Index, bought.Level, bought.StatType, bought.Amount, bought.ExpectedPrice));
+        peer.Deliver(new S.GoldChanged { Gold = 0 });
         peer.Deliver(new S.CompanionSkillShop { Index = 4, CompanionLevel = 6, Offers = offers, Purchased = true, PurchasedLevel = 5, PurchasedStats = new Stats { [Stat.MaxHP] = 3 } });
-        Assert.Equal(3, scene.Companion.Level5[Stat.MaxHP]); Assert.False(buy.Enabled);
+        Assert.Equal(3, scene.Companion.Level5[Stat.MaxHP]); Assert.False(buy.Enabled); Assert.True(Shows(dialog, "Pip - Level 6    Gold: 0"));
         Button(dialog, "Lv 7: Locked").InvokeMouseClick(); Assert.False(buy.Enabled);
-        scene.User.Gold.Amount = 0;
         peer.Deliver(new S.CompanionSkillShop { Index = 4, CompanionLevel = 6, Offers = offers, Reset = true, PurchasedLevel = 3 });
         Assert.Null(scene.Companion.Level3);
         Button(dialog, "Lv 3: Available").InvokeMouseClick(); Assert.False(buy.Enabled);

@@ -93,6 +93,7 @@ public sealed class CConnection : Connection
             case S.StartGame g:
                 CEnvir.SeasonTransferHost = null; WorldWeatherClock.Sync(g.ServerUtcMilliseconds);
                 var old = DXControl.ActiveScene; DXControl.ActiveScene = new GameScene(old.Size, g); old.Dispose(); break;
+            case S.GoldChanged g when GameScene.Game != null: GameScene.Game.User.Gold.Amount = g.Gold; break;
             case S.ChatMessage c: GameScene.Game?.ReceiveChat(c.Text, c.Type); break;
             case S.NPCResponse n when n.DialogType == "companion-skills": GameScene.Game?.CompanionSkillDialog.Open(GameScene.Game.Companion); break;
             case S.NPCResponse n:

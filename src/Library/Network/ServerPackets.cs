@@ -59,6 +59,7 @@ public class ObjectMove : Packet
 
 public class ObjectRemove : Packet { public uint ObjectID { get; set; } }
 public class NPCResponse : Packet { public string DialogType { get; set; } }
+public class GoldChanged : Packet { public long Gold { get; set; } }
 
 public class WorldWeather : Packet
 {
