@@ -11,14 +11,14 @@ public enum EquipmentSlot
     Weapon, Armour, Helmet, Torch, Necklace, BraceletL, BraceletR, RingL, RingR, Shoes, Poison, Amulet, Flower,
     HorseArmour, Emblem, Shield, Costume, Hook, Fish, WeaponSkin, HelmetSkin, ShieldSkin, Bait, Finder, Reel
 }
-public enum ItemType { Nothing, Consumable, Weapon, Armour, Helmet, Necklace, Bracelet, Ring, Shoes, Shield }
+public enum ItemType { Nothing, Consumable, Weapon, Armour, Necklace, Bracelet, Ring }
 public enum ItemEffect { None, CostumeFace, DBProtect }
 public enum GridType { None, Inventory, Equipment }
-public enum ObjectType { Player, Monster, NPC, Item }
+public enum ObjectType { Player, Monster }
 public enum MirDirection { Up, UpRight, Right, DownRight, Down, DownLeft, Left, UpLeft }
 public enum AttackMode { Peace, Group, Guild, WarRedBrown, All }
 public enum PetMode { Both, MoveOnly, AttackOnly, None, PvP }
-public enum MessageType { Normal, Shout, Global, WhisperIn, WhisperOut, Group, Guild, Hint, System, Announcement, Combat }
+public enum MessageType { Normal, Shout, Global, WhisperIn, WhisperOut, Group, Guild, Hint, System, Combat }
 public enum CurrencyType { Gold, CharacterPoints }
 public enum HintPosition { Fluid, Below }
 public enum LoginResult { ServerClosed, BadVersion, Busy, StillLoggedIn, NotActivated, WrongPassword, Success }

@@ -3,7 +3,6 @@ namespace Library.SystemModels;
 public class MapInfo
 {
     public int Index { get; set; }
-    public string FileName { get; set; }
     public string Description { get; set; }
     public int Width { get; set; }
     public int Height { get; set; }
@@ -16,19 +15,14 @@ public class MapInfo
 
 public class ItemInfo
 {
-    public int Index { get; set; }
     public string ItemName { get; set; }
     public ItemType ItemType { get; set; }
     public ItemEffect ItemEffect { get; set; }
-    public int Shape { get; set; }
-    public int Image { get; set; }
 }
 
 public record MagicInfo
 {
-    public int Index { get; set; }
     public string Name { get; set; }
-    public int Icon { get; set; }
 }
 
 public class CraftItemInfo

@@ -9,7 +9,7 @@ namespace Shared.Rendering;
 
 public enum TextureLockMode { WriteOnly, Discard }
 public enum TextureFilterMode { Point, Linear }
-public enum BlendMode { Normal, Additive }
+public enum BlendMode { Normal }
 public enum RenderTextureFormat { ARGB }
 public enum RenderTextureUsage { Dynamic }
 public enum RenderTexturePool { Managed }

@@ -11,6 +11,7 @@ static class Adventures
 {
     const long EntryGold = 2500;
     static readonly string[] Hitters = { "Bone Archer", "Zuma Guardian", "Red Thunder Zuma" };
+    static readonly List<(Session Session, uint ObjectID, DateTime Leaves)> Leaving = new();
     static readonly List<DungeonLootChoice> LootItems = new() { new() { Index = 1, Name = "Crypt Blade" }, new() { Index = 2, Name = "Warden's Ring" }, new() { Index = 3, Name = "Bone Helm" } };
 
     static T Get<T>(Session s, string key, T initial) => s.Player.State.TryGetValue(key, out object v) ? (T)v : initial;
@@ -78,13 +79,19 @@ static class Adventures
         });
         Game.Commands["@intent"] = (s, args) =>
         {
+            Leaving.RemoveAll(l => l.Session == s);
             var foes = new[] { ("Aiming a volley", "Break line of sight", 4000), ("Charging a slam", "Step out of the cone", 7000), ("Channelling lightning", "Interrupt or spread out", 10000), ("Enraging", "Kite it until it calms", 14000) };
             for (int i = 0; i < foes.Length; i++)
             {
                 uint id = 900001 + (uint)i; string name = i < Hitters.Length ? Hitters[i] : "Oma Warrior";
                 s.Enqueue(new S.ObjectMonster { ObjectID = id, Name = name, Location = new(s.Player.Location.X + 2 + i, s.Player.Location.Y - 2) });
                 s.Enqueue(new S.EnemyIntent { ObjectID = id, Name = name, Action = foes[i].Item1, Counterplay = foes[i].Item2, RemainingMilliseconds = foes[i].Item3, DurationMilliseconds = foes[i].Item3 });
+                Leaving.Add((s, id, DateTime.Now.AddMilliseconds(foes[i].Item3 + 1500)));
             }
+        };
+        Game.Tick += () =>
+        {
+            foreach (var l in Leaving.Where(l => DateTime.Now >= l.Leaves).ToList()) { Leaving.Remove(l); l.Session.Enqueue(new S.ObjectRemove { ObjectID = l.ObjectID }); }
         };
         Game.Commands["@entrance"] = (s, args) =>
         {

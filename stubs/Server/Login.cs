@@ -43,7 +43,7 @@ static class LoginHandlers
         s.Enqueue(new S.Database { MapInfoList = Game.Maps });
         s.Enqueue(new S.StartGame
         {
-            Name = player.Name, Class = player.Class, Gender = player.Gender, Level = player.Level, MapIndex = Game.Maps[0].Index, Location = player.Location,
+            Name = player.Name, Class = player.Class, Level = player.Level, MapIndex = Game.Maps[0].Index, Location = player.Location,
             Stats = new Stats { [Stat.MaxHP] = player.Level * 20, [Stat.MaxMP] = player.Level * 10, [Stat.MinDC] = 2, [Stat.MaxDC] = player.Level },
             CurrentHP = player.Level * 20, CurrentMP = player.Level * 10, Experience = 350, MaxExperience = 1000, Gold = player.Gold,
             Inventory = player.Inventory, Equipment = player.Equipment, Magics = player.Magics, Companion = player.Companion, Quests = player.Quests,
@@ -56,17 +56,17 @@ static class LoginHandlers
 
     static Player NewPlayer(string email)
     {
-        ItemInfo Item(int index, string name, ItemType type) => new() { Index = index, ItemName = name, ItemType = type, Image = index };
-        ItemInfo pelt = Item(10, "Wolf Pelt", ItemType.Nothing), herb = Item(11, "Healing Herb", ItemType.Nothing);
+        ItemInfo Item(string name, ItemType type) => new() { ItemName = name, ItemType = type };
+        ItemInfo pelt = Item("Wolf Pelt", ItemType.Nothing), herb = Item("Healing Herb", ItemType.Nothing);
         var player = new Player { Name = email.Split('@')[0] };
-        player.Equipment[(int)EquipmentSlot.Weapon] = new(Item(1, "Iron Sword", ItemType.Weapon), 1);
-        player.Equipment[(int)EquipmentSlot.Armour] = new(Item(2, "Light Armour", ItemType.Armour), 1);
-        player.Equipment[(int)EquipmentSlot.RingL] = new(Item(3, "Copper Ring", ItemType.Ring), 1);
-        player.Inventory[0] = new(Item(4, "Health Potion", ItemType.Consumable), 20);
-        player.Inventory[1] = new(Item(5, "Mana Potion", ItemType.Consumable), 10);
+        player.Equipment[(int)EquipmentSlot.Weapon] = new(Item("Iron Sword", ItemType.Weapon), 1);
+        player.Equipment[(int)EquipmentSlot.Armour] = new(Item("Light Armour", ItemType.Armour), 1);
+        player.Equipment[(int)EquipmentSlot.RingL] = new(Item("Copper Ring", ItemType.Ring), 1);
+        player.Inventory[0] = new(Item("Health Potion", ItemType.Consumable), 20);
+        player.Inventory[1] = new(Item("Mana Potion", ItemType.Consumable), 10);
         player.Inventory[2] = new(pelt, 3) { Flags = UserItemFlags.QuestItem };
         foreach (ClientUserItem item in player.Equipment.Concat(player.Inventory).Where(i => i != null)) item.Index = Interlocked.Increment(ref itemIndex);
-        player.Magics.AddRange(new[] { "Slaying", "Thrusting", "Half Moon" }.Select((name, i) => new ClientUserMagic { Info = new MagicInfo { Index = i + 1, Name = name, Icon = i }, Level = 3 - i, Set1Key = SpellKey.Spell1 + i }));
+        player.Magics.AddRange(new[] { "Slaying", "Thrusting", "Half Moon" }.Select((name, i) => new ClientUserMagic { Info = new MagicInfo { Name = name }, Level = 3 - i, Set1Key = SpellKey.Spell1 + i }));
         player.Companion = new ClientUserCompanion { Index = 1, Name = "Puppy", Level = 7, Level3 = new Stats { [Stat.MaxHP] = 50 } };
         player.Quests.Add(new ClientUserQuest { QuestName = "Wolf Hunt", Items = { new QuestItemRequirement { Item = pelt, Count = 3, Required = 10 } } });
         player.Quests.Add(new ClientUserQuest { QuestName = "Herbalist's Errand", Items = { new QuestItemRequirement { Item = herb, Count = 0, Required = 5 } } });

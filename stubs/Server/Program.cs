@@ -52,7 +52,7 @@ public static partial class Game
     public static event Action Tick;
     public static event Action<Session> Entered;
     public static void Enter(Session s) => Entered?.Invoke(s);
-    public static readonly List<Library.SystemModels.MapInfo> Maps = new() { new() { Index = 1, FileName = "0", Description = "Bichon Province", Width = 80, Height = 80, Weather = Weather.Auto, WeatherClimate = WeatherClimate.Temperate } };
+    public static readonly List<Library.SystemModels.MapInfo> Maps = new() { new() { Index = 1, Description = "Bichon Province", Width = 80, Height = 80, Weather = Weather.Auto, WeatherClimate = WeatherClimate.Temperate } };
 
     public static int Listen(int port, bool seasonal)
     {
@@ -66,7 +66,6 @@ public sealed class Player
 {
     public string Name;
     public MirClass Class = MirClass.Warrior;
-    public MirGender Gender = MirGender.Male;
     public int Level = 12;
     public System.Drawing.Point Location = new(50, 50);
     public long Gold = 50000;

@@ -99,14 +99,14 @@ public class AdventureTests
     [Fact]
     public void J11_FrontierInputActionAndSkillPreset()
     {
-        var start = TestGame.Start(); start.Magics = new() { new() { Info = new MagicInfo { Index = 4, Name = "Fireball" }, Set1Key = SpellKey.Spell1 } };
+        var start = TestGame.Start(); start.Magics = new() { new() { Info = new MagicInfo { Name = "Fireball" }, Set1Key = SpellKey.Spell1 } };
         var (scene, peer) = TestGame.Enter(start);
         peer.Deliver(new S.FrontierStatus { Tab = "orders", Page = 1, Pages = 3, Selected = 6, Actions = new() { new() { Code = "note", Label = "Write a Note", Input = "What?" } } });
         Click(Window("Frontier Adventures"), "Write a Note");
         foreach (char c in "hi") scene.KeyPress(new System.Windows.Forms.KeyPressEventArgs(c));
         Click(Window("Write a Note"), "OK");
         var r = peer.Wait<C.FrontierRequest>(); Assert.Equal(("orders", "note", 6, 1, "hi"), (r.Tab, r.Action, r.Index, r.Page, r.Text));
-        peer.Deliver(new S.SkillPresetApplied { Magics = new() { new() { Info = new MagicInfo { Index = 4, Name = "Fireball" }, Set1Key = SpellKey.Spell5, Set2Key = SpellKey.Spell2 } } });
+        peer.Deliver(new S.SkillPresetApplied { Magics = new() { new() { Info = new MagicInfo { Name = "Fireball" }, Set1Key = SpellKey.Spell5, Set2Key = SpellKey.Spell2 } } });
         Assert.Equal((SpellKey.Spell5, SpellKey.Spell2), (scene.User.Magics.Values.Single().Set1Key, scene.User.Magics.Values.Single().Set2Key));
     }
 

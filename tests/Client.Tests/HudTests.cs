@@ -75,7 +75,7 @@ public class HudTests
     [Fact]
     public void J16_QuestItemsShowActiveQuestsItemsWithCounts()
     {
-        var herb = new ItemInfo { Index = 5, ItemName = "Herb" }; var fang = new ItemInfo { Index = 6, ItemName = "Fang" };
+        var herb = new ItemInfo { ItemName = "Herb" }; var fang = new ItemInfo { ItemName = "Fang" };
         var start = TestGame.Start(); start.Quests = new() { new ClientUserQuest { QuestName = "Healer", Items = new() { new QuestItemRequirement { Item = herb, Count = 3, Required = 5 }, new QuestItemRequirement { Item = fang, Count = 1, Required = 2 } } }, new ClientUserQuest { QuestName = "Old", Completed = true, Items = new() { new QuestItemRequirement { Item = fang, Count = 2, Required = 2 } } } };
         foreach (var (log, counts) in new[] { (start, new long[] { 3, 1 }), (TestGame.Start(), new long[0]) })
         {

@@ -13,7 +13,7 @@ public class NpcTests
 {
     static DXButton Button(DXControl c, string text) => TestGame.All(c).OfType<DXButton>().First(b => b.Label.Text == text);
     static bool Shows(DXControl c, string text) => TestGame.All(c).OfType<DXLabel>().Any(l => l.IsVisible && l.Text == text);
-    static ClientUserItem Item(int index, string name, ItemType type) => new(new ItemInfo { Index = index, ItemName = name, ItemType = type }, 1) { Index = index };
+    static ClientUserItem Item(int index, string name, ItemType type) => new(new ItemInfo { ItemName = name, ItemType = type }, 1) { Index = index };
 
     [Fact]
     public void J14_ForgePreviewQuoteCommitFinish()

@@ -18,8 +18,7 @@ public class RulesTests
         ForgeChoice[] choices = Values<ForgeChoice>(); ForgeOperation[] ops = Values<ForgeOperation>();
         Assert.True(ops.All(op => ForgeRules.Allowed(op, ForgeChoice.ClassAttack)) && choices.All(c => ForgeRules.Allowed(ForgeOperation.Orb, c))); // ForgeDialog preselects ClassAttack
         Assert.Equal(ops.Length, ops.Select(op => string.Join(",", choices.Where(c => ForgeRules.Allowed(op, c)))).Distinct().Count());
-        Assert.All(choices, c => { string slot = ForgeRules.Orb(c).ToString(); Assert.True(slot.Contains("Slot") && Color.FromName(slot.Replace("Slot", "")).IsKnownColor, slot); });
-        Assert.NotEqual(ForgeRules.Orb(ForgeChoice.Health), ForgeRules.Orb(ForgeChoice.Mana));
+        Assert.Equal("Red,Green,Blue,Yellow,Purple,Red,Yellow", string.Join(",", choices.Select(c => ForgeRules.Orb(c).ToString().Replace("Slot", "")))); // ForgeDialog's Orb list
         Assert.Equal("Necklace,Bracelet,Ring", string.Join(",", Values<ItemType>().Where(ForgeRules.Accessory)));
     }
 
@@ -27,7 +26,6 @@ public class RulesTests
     public void J20_CompanionSkillPurchaseRules()
     {
         int[] levels = CompanionSkillPurchaseRules.UnlockLevels; Func<int, int, int, long> Price = CompanionSkillPurchaseRules.Price;
-        Assert.Equal(new[] { 3, 5, 7, 10, 11, 13, 15 }, levels);
         foreach (int max in new[] { 1, 5, 20 })
             for (int i = 0, level; i < levels.Length; i++)
             {

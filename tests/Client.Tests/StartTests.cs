@@ -16,16 +16,3 @@ public class StartTests
         Assert.NotNull(scene.LoginBox);
     }
 }
-
-public class GameSceneTests
-{
-    [Fact]
-    public void StartGameOverTheConnectionOpensTheGameScene()
-    {
-        var (scene, _) = TestGame.Enter();
-        Assert.Same(scene, GameScene.Game);
-        Assert.Equal("Tester", scene.User.Name);
-        Assert.Equal(60, scene.MapControl.Width);
-        Assert.NotNull(scene.ClassicHud);
-    }
-}

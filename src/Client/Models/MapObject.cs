@@ -25,7 +25,6 @@ public class PlayerObject : MapObject
     public static readonly HashSet<int> CostumeShapeHideWeapon = new() { 1, 2, 3 };
     public PlayerObject() => Race = ObjectType.Player;
     public MirClass Class { get; set; }
-    public MirGender Gender { get; set; }
     public int Level { get; set; }
 }
 

@@ -39,7 +39,7 @@ public sealed class GameScene : DXScene
     public GameScene(Size size, StartGame p) : base(size)
     {
         Game = this;
-        User = new UserObject { Name = p.Name, Class = p.Class, Gender = p.Gender, Level = p.Level, CurrentLocation = p.Location, Stats = p.Stats ?? new Stats(), CurrentHP = p.CurrentHP, CurrentMP = p.CurrentMP, CurrentFP = p.CurrentFP, Experience = p.Experience, MaxExperience = p.MaxExperience, AttackMode = p.AttackMode, PetMode = p.PetMode, Buffs = p.Buffs ?? new() };
+        User = new UserObject { Name = p.Name, Class = p.Class, Level = p.Level, CurrentLocation = p.Location, Stats = p.Stats ?? new Stats(), CurrentHP = p.CurrentHP, CurrentMP = p.CurrentMP, CurrentFP = p.CurrentFP, Experience = p.Experience, MaxExperience = p.MaxExperience, AttackMode = p.AttackMode, PetMode = p.PetMode, Buffs = p.Buffs ?? new() };
         User.Gold.Amount = p.Gold;
         foreach (var magic in p.Magics ?? new()) User.Magics[magic.Info] = magic;
         Inventory = p.Inventory ?? new ClientUserItem[48]; Equipment = p.Equipment ?? new ClientUserItem[25]; Companion = p.Companion; QuestLog = p.Quests ?? new();

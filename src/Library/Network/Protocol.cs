@@ -32,7 +32,6 @@ public class Connection
     int connected = 1;
 
     public bool Connected => Volatile.Read(ref connected) == 1;
-    public event Action Disconnected;
 
     public Connection(TcpClient client)
     {
@@ -70,7 +69,6 @@ public class Connection
     {
         if (Interlocked.Exchange(ref connected, 0) == 0) return;
         try { client.Close(); } catch (Exception) { }
-        Disconnected?.Invoke();
     }
 
     public virtual void Process()

@@ -16,7 +16,6 @@ public class StartGame : Packet
 {
     public string Name { get; set; }
     public MirClass Class { get; set; }
-    public MirGender Gender { get; set; }
     public int Level { get; set; }
     public int MapIndex { get; set; }
     public Point Location { get; set; }
