@@ -31,6 +31,8 @@ public class WorldTests
         Assert.Equal(new[] { "Tester: hi", "to Bob: psst", "Attack mode: Group" }, chat.Shown);
         Assert.Equal(new[] { "Attack mode: Group" }, system.Shown);
         Assert.Same(chat.CurrentTabControl, system.CurrentTabControl);
+        peer.Deliver(new S.ChatMessage { Text = string.Concat(Enumerable.Repeat("Fair-play monitoring: this client reports game input counts. ", 12)), Type = MessageType.Hint });
+        Assert.True(chat.ScrollBar.MaxValue > chat.Shown.Count() && chat.ScrollBar.Value == chat.ScrollBar.MaxValue - chat.ScrollBar.VisibleSize && chat.ScrollBar.Value > 0);
     }
 
     [Fact]

@@ -28,6 +28,8 @@ public sealed class ChatTab : DXTab
 {
     public static List<ChatTab> Tabs { get; } = new();
     readonly List<(string Text, MessageType Type)> history = new();
+    readonly Dictionary<string, string[]> wrapped = new(); int wrapWidth;
+    const TextFormatFlags Flags = TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
     public ChatTabPanel Panel { get; }
     public DXVScrollBar ScrollBar { get; }
     int Rows => Math.Max(1, (Size.Height - 4) / 14);
@@ -36,12 +38,12 @@ public sealed class ChatTab : DXTab
     {
         Panel = panel ?? new ChatTabPanel { Text = "Chat " + (Tabs.Count + 1) }; Panel.Tab = this; TabButton.Label.Text = Panel.Text;
         ScrollBar = new DXVScrollBar { Parent = this, VisibleSize = 1 };
-        SizeChanged += (_, _) => { ScrollBar.Location = new Point(Size.Width - 14, 0); ScrollBar.Size = new Size(14, Size.Height); ScrollBar.VisibleSize = Rows; };
+        SizeChanged += (_, _) => { bool newest = ScrollBar.Value >= ScrollBar.MaxValue - ScrollBar.VisibleSize; ScrollBar.Location = new Point(Size.Width - 14, 0); ScrollBar.Size = new Size(14, Size.Height); ScrollBar.VisibleSize = Rows; ScrollBar.MaxValue = Lines().Length; if (newest) ShowNewest(); };
         MouseWheel += ScrollBar.DoMouseWheel; TransparencyChanged(); Tabs.Add(this);
     }
     public void ReceiveChat(string text, MessageType type)
     {
-        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = Shown.Count();
+        bool newest = AtNewest; history.Add((text, type)); ScrollBar.MaxValue = Lines().Length;
         if (newest) ShowNewest();
     }
     public void ShowNewest() => ScrollBar.Value = ScrollBar.MaxValue;
@@ -49,11 +51,28 @@ public sealed class ChatTab : DXTab
     public void TransparencyChanged() { DrawTexture = true; BackColour = Color.FromArgb(Panel.TransparentCheckBox.Checked ? 90 : 200, 10, 10, 10); }
     public void UpdateColours() => TransparencyChanged();
     public IEnumerable<string> Shown => history.Where(m => Panel.Allows(m.Type)).Select(m => m.Text);
+    string[] Lines()
+    {
+        if (wrapWidth != Size.Width) { wrapped.Clear(); wrapWidth = Size.Width; }
+        using var font = new Font(Config.FontName, 8F);
+        return Shown.SelectMany(t => wrapped.TryGetValue(t, out var rows) ? rows : wrapped[t] = Wrap(t, font, Size.Width - 22).ToArray()).ToArray();
+    }
+    static IEnumerable<string> Wrap(string text, Font font, int width)
+    {
+        int Width(int length) => TextRenderer.MeasureText(text.Substring(0, length), font, Size.Empty, Flags).Width;
+        while (text.Length > 0)
+        {
+            int fit = text.Length;
+            if (Width(fit) > width) { fit = 1; for (int hi = text.Length - 1; fit < hi;) { int mid = (fit + hi + 1) / 2; if (Width(mid) <= width) fit = mid; else hi = mid - 1; } }
+            int space = fit < text.Length ? text.LastIndexOf(' ', fit) : -1; if (space > 0) fit = space;
+            yield return text.Substring(0, fit); text = text.Substring(fit).TrimStart();
+        }
+    }
     protected override void DrawControl()
     {
-        base.DrawControl(); var shown = Shown.ToArray(); ScrollBar.MaxValue = shown.Length;
+        base.DrawControl(); var lines = Lines(); ScrollBar.MaxValue = lines.Length;
         var g = Shared.Rendering.RenderingPipelineManager.Graphics; using var font = new Font(Config.FontName, 8F);
-        for (int i = 0; i < Rows && ScrollBar.Value + i < shown.Length; i++) TextRenderer.DrawText(g, shown[ScrollBar.Value + i], font, new Rectangle(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14, Size.Width - 22, 14), Color.White, TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+        for (int i = 0; i < Rows && ScrollBar.Value + i < lines.Length; i++) TextRenderer.DrawText(g, lines[ScrollBar.Value + i], font, new Rectangle(DisplayArea.X + 4, DisplayArea.Y + 2 + i * 14, Size.Width - 22, 14), Color.White, Flags);
     }
     protected override void Dispose(bool disposing) { Tabs.Remove(this); base.Dispose(disposing); }
 }
