@@ -35,6 +35,12 @@ public class HudTests
             Click(scene, attack);
             Assert.Equal(next, peer.Wait<C.ChangeAttackMode>().Mode);
 
+            var chat = hud.Panels["chat0"]; var edge = chat.Controls.OfType<ChatTab>().Single(t => t.Visible).DisplayArea; var grown = chat.Size + new Size(60, 40);
+            scene.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, edge.Right - 2, edge.Bottom - 2, 0));
+            scene.MouseMove(new Point(edge.Right + 58, edge.Bottom + 38));
+            scene.MouseUpAt(new MouseEventArgs(MouseButtons.Left, 1, edge.Right + 58, edge.Bottom + 38, 0));
+            Assert.Equal(grown, chat.Size);
+
             hud.ToggleEditing();
             var player = hud.Panels["player"]; var from = player.DisplayArea.Location;
             scene.MouseDownAt(new MouseEventArgs(MouseButtons.Left, 1, from.X + 100, from.Y + 5, 0));
@@ -43,7 +49,7 @@ public class HudTests
             var moved = player.Location; Assert.NotEqual(from, moved);
 
             var (again, _) = TestGame.Enter(); Loop(); // the same character again: a new scene and controller
-            Assert.Equal(moved, again.ClassicHud.Panels["player"].Location);
+            Assert.Equal((moved, grown), (again.ClassicHud.Panels["player"].Location, again.ClassicHud.Panels["chat0"].Size));
             Config.ClassicHudEnabled = false; Loop(); Assert.True(again.MainPanel.Visible); Assert.False(again.InventoryBox.ObsidianChrome);
         }
         finally { Config.ClassicHudEnabled = false; CEnvir.Session.UserDataRoot = old; Directory.Delete(root, true); }

@@ -44,7 +44,7 @@ public class DXControl
     public object Tag { get; set; }
     public bool TextureValid { get; set; }
     public bool IsMoving { get; internal set; }
-    public bool IsResizing { get; protected set; }
+    public bool IsResizing { get; internal set; }
     public Rectangle DisplayArea => new(parent == null ? location : new Point(parent.DisplayArea.X + location.X, parent.DisplayArea.Y + location.Y), size);
 
     public event EventHandler<MouseEventArgs> MouseClick, MouseWheel, MouseDown;
@@ -106,7 +106,7 @@ public class DXControl
 
 public class DXScene : DXControl
 {
-    DXControl pressed, moving; Point moveOffset, mouse;
+    DXControl pressed, moving, resizing; Point moveOffset, mouse, resizeOffset;
     public DXScene(Size size) { Size = size; DrawTexture = true; BackColour = Color.Black; }
     protected virtual void OnSceneMouseMove(Point p) { }
 
@@ -114,6 +114,12 @@ public class DXScene : DXControl
     {
         mouse = p;
         if (moving != null) { moving.IsMoving = true; moving.Location = new Point(p.X - moveOffset.X, p.Y - moveOffset.Y); return; }
+        if (resizing != null)
+        {
+            var r = resizing.DisplayArea; var c = resizing is DXTab { CurrentTabControl: { } host } ? host : resizing; // a tab takes its size from its tab control
+            int width = resizeOffset.X < 0 ? r.Width : Math.Max(100, p.X - r.X + resizeOffset.X), height = resizeOffset.Y < 0 ? r.Height : Math.Max(50, p.Y - r.Y + resizeOffset.Y);
+            c.Size = new Size(c.Size.Width + width - r.Width, c.Size.Height + height - r.Height); return;
+        }
         var over = MouseOverControl(p);
         if (over == MouseControl) return;
         var old = MouseControl; MouseControl = over; old?.OnMouseLeave(); over?.OnMouseEnter();
@@ -124,6 +130,11 @@ public class DXScene : DXControl
         pressed = MouseControl; FocusControl = pressed;
         for (var c = pressed; c != null && c != this; c = c.Parent) if (c.Sort) { c.BringToFront(); break; }
         if (pressed == null) return;
+        for (var c = pressed; c != null && c != this; c = c.Parent)
+        {
+            var r = c.DisplayArea; int right = r.Right - e.X, bottom = r.Bottom - e.Y;
+            if (c.AllowResize && r.Contains(e.Location) && (right <= 5 || bottom <= 5)) { resizing = c; c.IsResizing = true; resizeOffset = new Point(right <= 5 ? right : -1, bottom <= 5 ? bottom : -1); pressed = null; return; }
+        }
         pressed.OnMouseDown(e);
         for (var c = pressed; c != null && c != this; c = c.Parent)
         {
@@ -134,6 +145,7 @@ public class DXScene : DXControl
     public void MouseUpAt(MouseEventArgs e)
     {
         if (moving != null) { moving.IsMoving = false; moving = null; }
+        if (resizing != null) { resizing.IsResizing = false; resizing = null; }
         MouseMove(e.Location);
         if (pressed != null && pressed == MouseControl) pressed.OnMouseClick(e);
         pressed = null;
