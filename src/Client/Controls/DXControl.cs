@@ -47,7 +47,7 @@ public class DXControl
     public bool IsResizing { get; internal set; }
     public Rectangle DisplayArea => new(parent == null ? location : new Point(parent.DisplayArea.X + location.X, parent.DisplayArea.Y + location.Y), size);
 
-    public event EventHandler<MouseEventArgs> MouseClick, MouseWheel, MouseDown;
+    public event EventHandler<MouseEventArgs> MouseClick, MouseWheel;
     public event EventHandler<EventArgs> MouseEnter, MouseLeave, SizeChanged, LocationChanged, VisibleChanged, BeforeChildrenDraw, Disposing;
 
     protected virtual void OnParentChanged(DXControl oValue, DXControl nValue) { }
@@ -55,7 +55,7 @@ public class DXControl
     public virtual void OnVisibleChanged(bool oValue, bool nValue) { VisibleChanged?.Invoke(this, EventArgs.Empty); if (!nValue && FocusControl != null && FocusControl.HasAncestor(this)) FocusControl = null; }
     public virtual void OnKeyDown(KeyEventArgs e) { foreach (var c in Enumerable.Reverse(Controls.ToArray())) { if (e.Handled) return; if (c.IsVisible) c.OnKeyDown(e); } }
     public virtual void OnMouseClick(MouseEventArgs e) { if (IsEnabled) MouseClick?.Invoke(this, e); }
-    public virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
+    public virtual void OnMouseDown(MouseEventArgs e) { }
     public virtual void OnMouseEnter() => MouseEnter?.Invoke(this, EventArgs.Empty);
     public virtual void OnMouseLeave() => MouseLeave?.Invoke(this, EventArgs.Empty);
     public void InvokeMouseClick() => OnMouseClick(null);
@@ -108,7 +108,6 @@ public class DXScene : DXControl
 {
     DXControl pressed, moving, resizing; Point moveOffset, mouse, resizeOffset;
     public DXScene(Size size) { Size = size; DrawTexture = true; BackColour = Color.Black; }
-    protected virtual void OnSceneMouseMove(Point p) { }
 
     public void MouseMove(Point p)
     {
