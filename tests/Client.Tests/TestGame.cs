@@ -61,7 +61,7 @@ static class TestGame
     // Enters the game the way the program does: S.Database then S.StartGame over the connection.
     public static (GameScene Scene, TestPeer Peer) Enter(S.StartGame start = null)
     {
-        DXControl.ActiveScene?.Dispose();
+        GameScene.Game?.Dispose(); DXControl.ActiveScene?.Dispose(); // also a game that a later login scene left running
         DXControl.ActiveScene = new DXScene(new Size(1024, 768));
         var peer = TestPeer.Connect();
         peer.Deliver(new S.Database { MapInfoList = new List<MapInfo> { Map } });
