@@ -1,7 +1,6 @@
 // Stand-in for the game server's world weather: the start map's shelter area, and the
 // `@weather <kind> <seconds>` override that a game master would push.
 using Library;
-using Library.SystemModels;
 using S = Library.Network.ServerPackets;
 
 namespace Server;
