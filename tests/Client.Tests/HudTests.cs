@@ -51,6 +51,7 @@ public class HudTests
             var (again, _) = TestGame.Enter(); Loop(); // the same character again: a new scene and controller
             Assert.Equal((moved, grown), (again.ClassicHud.Panels["player"].Location, again.ClassicHud.Panels["chat0"].Size));
             Config.ClassicHudEnabled = false; Loop(); Assert.True(again.MainPanel.Visible); Assert.False(again.InventoryBox.ObsidianChrome);
+            Assert.All(ChatTab.Tabs, t => Assert.Equal(DXTabControl.TabHeight, t.TabButton.Size.Height)); // the native tabs no longer cover the first row
         }
         finally { Config.ClassicHudEnabled = false; CEnvir.Session.UserDataRoot = old; Directory.Delete(root, true); }
     }

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using Client.Controls;
 using Client.Scenes.Views;
 using Library;
 using Xunit;
@@ -14,7 +15,7 @@ public class WorldTests
     public void ChatTypedTextGoesOutAndLandsOnlyInTabsThatAllowIt()
     {
         var (scene, peer) = TestGame.Enter();
-        scene.ChatTextBox.OpenChat();
+        scene.KeyDown(new KeyEventArgs(Keys.Enter)); Assert.Same(scene.ChatTextBox, DXControl.FocusControl?.Parent);
         foreach (var ch in "hi") scene.KeyPress(new KeyPressEventArgs(ch));
         scene.KeyDown(new KeyEventArgs(Keys.Enter));
         Assert.Equal("hi", peer.Wait<C.Chat>().Text);

@@ -155,7 +155,7 @@ public class DXTabControl : DXControl
     public void TabsChanged()
     {
         int x = 0;
-        foreach (var button in TabButtons) { button.Location = new Point(x, 0); x += button.Size.Width + 1; }
+        foreach (var button in TabButtons) { button.Location = new Point(x, 0); if (!button.ObsidianFlat) button.Size = new Size(button.Size.Width, TabHeight); x += button.Size.Width + 1; }
         int top = background == null ? TabHeight : 30, bottom = background == null ? 0 : 36; // the Obsidian layer has a 30 px tab band and a 36 px input bar
         foreach (var tab in Controls.OfType<DXTab>()) { tab.Location = new Point(0, top); tab.Size = new Size(Size.Width, Math.Max(0, Size.Height - top - bottom)); tab.Visible = tab == selected; if (!tab.TabButton.ObsidianFlat) tab.TabButton.ButtonType = tab == selected ? ButtonType.TabSelected : ButtonType.TabUnselected; }
     }

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 using Client.Controls;
 using Client.Envir;
 using Client.Models;
@@ -72,5 +73,6 @@ public sealed class GameScene : DXScene
         ChatTextBox.RestoreNativeStyle();
     }
 
+    public override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode != Keys.Enter) base.OnKeyDown(e); else { e.Handled = true; ChatTextBox.OpenChat(); } } // reached only when no text box has the focus
     protected override void Dispose(bool disposing) { if (Game == this) Game = null; if (MapControl.User == User) MapControl.User = null; ChatTab.Tabs.Clear(); base.Dispose(disposing); }
 }
