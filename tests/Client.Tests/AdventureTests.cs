@@ -87,6 +87,9 @@ public class AdventureTests
         DXButton Claim(int credits) { peer.Deliver(new S.DungeonLootOffer { InstanceIndex = 7, Name = "Crypt", Credits = credits, Cost = 4, Items = new() { new() { Index = 2, Name = "Ring" } } }); return TestGame.All(Window("Loot Goals — Crypt")).OfType<DXButton>().Single(b => b.Label.Text == "Claim Selected Item"); }
         Assert.False(Claim(3).Enabled);
         var claim = Claim(4); Assert.True(claim.Enabled);
+        var combo = TestGame.All(claim.Parent).OfType<DXComboBox>().Single(); combo.InvokeMouseClick();
+        var up = TestGame.All(combo).OfType<DXButton>().Single(b => b.Label.Text == "▲"); // the drop-down's ▼ does not cover its ▲
+        Assert.Same(up, combo.ListBox.MouseOverControl(new System.Drawing.Point(up.DisplayArea.X + 7, up.DisplayArea.Y + 7)));
         TestGame.All(claim.Parent).OfType<DXListBoxItem>().Single().InvokeMouseClick(); claim.InvokeMouseClick(); Yes();
         var l = peer.Wait<C.DungeonLootRequest>(); Assert.Equal((7, 2, true), (l.InstanceIndex, l.ItemIndex, l.Claim));
 

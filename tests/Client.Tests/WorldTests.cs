@@ -24,6 +24,9 @@ public class WorldTests
         Assert.Equal("!!x", peer.Wait<C.Chat>().Text);
         scene.ChatTextBox.OpenChat(); foreach (var ch in "@w") scene.KeyPress(new KeyPressEventArgs(ch)); scene.KeyDown(new KeyEventArgs(Keys.Enter));
         Assert.Equal("@w", peer.Wait<C.Chat>().Text);
+        scene.ChatTextBox.OpenChat(); var input = (DXTextBox)DXControl.FocusControl; foreach (var ch in "ab") scene.KeyPress(new KeyPressEventArgs(ch));
+        DXControl.FocusControl = scene.ChatTextBox.ChatModeButton; scene.KeyDown(new KeyEventArgs(Keys.Back)); scene.KeyDown(new KeyEventArgs(Keys.Escape));
+        Assert.Equal("ab", input.Text); Assert.Same(scene.ChatTextBox.ChatModeButton, DXControl.FocusControl); // keys on a button leave the chat input alone
 
         peer.Deliver(new S.ChatMessage { Text = "Tester: hi", Type = MessageType.Normal });
         peer.Deliver(new S.ChatMessage { Text = "to Bob: psst", Type = MessageType.WhisperOut });
@@ -34,6 +37,9 @@ public class WorldTests
         Assert.Same(chat.CurrentTabControl, system.CurrentTabControl);
         peer.Deliver(new S.ChatMessage { Text = string.Concat(Enumerable.Repeat("Fair-play monitoring: this client reports game input counts. ", 12)), Type = MessageType.Hint });
         Assert.True(chat.ScrollBar.MaxValue > chat.Shown.Count() && chat.ScrollBar.Value == chat.ScrollBar.MaxValue - chat.ScrollBar.VisibleSize && chat.ScrollBar.Value > 0);
+
+        peer.Deliver(TestGame.Start()); peer.Deliver(new S.ChatMessage { Text = "again", Type = MessageType.Normal }); // a new game replaces this one
+        Assert.Contains(ChatTab.Tabs, t => t.HasAncestor(DXControl.ActiveScene) && t.Shown.Contains("again"));
     }
 
     [Fact]

@@ -33,7 +33,7 @@ public class DXTextBox : DXControl
     public void SetFocus() => FocusControl = this;
     public override void OnKeyDown(KeyEventArgs e)
     {
-        KeyDown?.Invoke(this, e); if (e.Handled) return;
+        KeyDown?.Invoke(this, e); if (e.Handled || FocusControl != this) return; // only the focused box takes Backspace and Escape
         if (e.KeyCode == Keys.Back && text.Length > 0) Text = text.Substring(0, text.Length - 1);
         else if (e.KeyCode == Keys.Escape) FocusControl = null;
     }
@@ -76,7 +76,7 @@ public class DXVScrollBar : DXControl
     {
         Size = new Size(14, 100);
         var up = new DXButton { Parent = this, Size = new Size(14, 14), Label = { Text = "▲" } }; up.MouseClick += (_, _) => Value -= Change;
-        var down = new DXButton { Parent = this, Size = new Size(14, 14), Label = { Text = "▼" } }; down.MouseClick += (_, _) => Value += Change;
+        var down = new DXButton { Parent = this, Size = new Size(14, 14), Location = new Point(0, Size.Height - 14), Label = { Text = "▼" } }; down.MouseClick += (_, _) => Value += Change;
         SizeChanged += (_, _) => { up.Size = down.Size = new Size(Size.Width, 14); down.Location = new Point(0, Size.Height - 14); };
         MouseWheel += DoMouseWheel;
     }

@@ -74,5 +74,5 @@ public sealed class GameScene : DXScene
     }
 
     public override void OnKeyDown(KeyEventArgs e) { if (e.KeyCode != Keys.Enter) base.OnKeyDown(e); else { e.Handled = true; ChatTextBox.OpenChat(); } } // reached only when no text box has the focus
-    protected override void Dispose(bool disposing) { if (Game == this) Game = null; if (MapControl.User == User) MapControl.User = null; ChatTab.Tabs.Clear(); base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { if (Game == this) Game = null; if (MapControl.User == User) MapControl.User = null; ChatTab.Tabs.RemoveAll(t => t.HasAncestor(this)); base.Dispose(disposing); }
 }

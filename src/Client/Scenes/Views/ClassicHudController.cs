@@ -68,8 +68,8 @@ namespace Client.Scenes.Views
         private void Register(string key, DXControl c)
         {
             if (c == null) return; panels[key] = c;
-            c.LocationChanged += (_, _) => { if (active && !applying && c.IsMoving) { preferences?.Save(key, ClassicUiTheme.Clamp(c.Location, c.Size, scene.Size), false, c.Size); if (key == "dock") Layout(false); } };
-            c.SizeChanged += (_, _) => { if (active && !applying) { if (key.StartsWith("chat") && (c.IsResizing || c.Controls.OfType<ChatTab>().Any(t => t.IsResizing))) preferences?.Save(key, c.Location, false, c.Size); Layout(false); } };
+            c.LocationChanged += (_, _) => { if (active && !applying && c.IsMoving && panels.GetValueOrDefault(key) == c) { preferences?.Save(key, ClassicUiTheme.Clamp(c.Location, c.Size, scene.Size), false, c.Size); if (key == "dock") Layout(false); } };
+            c.SizeChanged += (_, _) => { if (active && !applying && panels.GetValueOrDefault(key) == c) { if (key.StartsWith("chat") && (c.IsResizing || c.Controls.OfType<ChatTab>().Any(t => t.IsResizing))) preferences?.Save(key, c.Location, false, c.Size); Layout(false); } };
         }
         public void OpenJournal()
         { Journal.Visible = !Journal.Visible; if (Journal.Visible) { Journal.BringToFront(); Journal.SelectSection("journey"); } }
