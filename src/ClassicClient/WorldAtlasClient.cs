@@ -57,7 +57,7 @@ namespace Client.Envir
                 }
                 body = Label(270, 48, 416, 276, Color.AntiqueWhite);
                 Button("< Entries", 10, 362, 100).MouseClick += (_, _) => Send("view", state.Tab, 0, Math.Max(0, state.Page - 1));
-                Button("Entries >", 155, 362, 100).MouseClick += (_, _) => Send("view", state.Tab, 0, Math.Min(state.Pages - 1, state.Page + 1));
+                Button("Entries >", 155, 362, 100).MouseClick += (_, _) => Send("view", state.Tab, 0, Math.Min(Math.Max(0, state.Pages - 1), state.Page + 1));
                 pageLabel = Label(10, 392, 245, 24, Color.Gold);
                 Button("< Details", 270, 330, 110).MouseClick += (_, _) => { textPage = Math.Max(0, textPage - 1); DrawText(); };
                 Button("Details >", 576, 330, 110).MouseClick += (_, _) => { textPage = Math.Min(Math.Max(0, (lines.Length - 1) / 16), textPage + 1); DrawText(); };

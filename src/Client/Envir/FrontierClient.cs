@@ -54,7 +54,7 @@ internal static class FrontierClient
             }
             body = Label(270, 80, 416, 246, Color.AntiqueWhite);
             Button("< Entries", 10, 362, 100).MouseClick += (_, _) => Send("view", null, 0, Math.Max(0, state.Page - 1));
-            Button("Entries >", 155, 362, 100).MouseClick += (_, _) => Send("view", null, 0, Math.Min(state.Pages - 1, state.Page + 1));
+            Button("Entries >", 155, 362, 100).MouseClick += (_, _) => Send("view", null, 0, Math.Min(Math.Max(0, state.Pages - 1), state.Page + 1));
             pageLabel = Label(10, 392, 245, 24, Color.Gold);
             Button("< Details", 270, 335, 110).MouseClick += (_, _) => { textPage = Math.Max(0, textPage - 1); DrawText(); };
             Button("Details >", 576, 335, 110).MouseClick += (_, _) => { textPage = Math.Min(Math.Max(0, (lines.Length - 1) / 16), textPage + 1); DrawText(); };
