@@ -48,10 +48,10 @@ internal static class DynastyClient
             Button("Claim Entry Seal", 12, 350).MouseClick += (_, _) => Send("seal");
             Button("Enter / Rejoin Citadel", 270, 350).MouseClick += (_, _) => new DXMessageBox("Enter the solo Citadel? A new attempt consumes one Entry Seal. You have fifteen minutes. Hardcore death is permanent. Surviving normal characters can rejoin this attempt at its entrance for free.", "Fallen Dynasty", DXMessageBoxButtons.YesNo).YesButton.MouseClick += (_, _) => Send("enter");
             DynastyChallenge challenge = status.Challenges;
-            DXButton Unbroken = Button("Unbroken: " + (challenge.HasFlag(DynastyChallenge.Unbroken) ? "ON" : "OFF"), 12, 385);
-            Unbroken.MouseClick += (_, _) => Send("challenge", (int)challenge ^ (int)DynastyChallenge.Unbroken);
-            DXButton Ritual = Button(challenge.HasFlag(DynastyChallenge.Ritualbreaker) ? "Ritualbreaker: ON" : challenge.HasFlag(DynastyChallenge.Defiance) ? "Defiance: ON" : "Ritual Challenge: OFF", 270, 385);
-            Ritual.MouseClick += (_, _) => Send("challenge", ((int)challenge & 1) | (challenge.HasFlag(DynastyChallenge.Ritualbreaker) ? (int)DynastyChallenge.Defiance : challenge.HasFlag(DynastyChallenge.Defiance) ? 0 : (int)DynastyChallenge.Ritualbreaker));
+            DXButton unbroken = Button("Unbroken: " + (challenge.HasFlag(DynastyChallenge.Unbroken) ? "ON" : "OFF"), 12, 385);
+            unbroken.MouseClick += (_, _) => Send("challenge", (int)challenge ^ (int)DynastyChallenge.Unbroken);
+            DXButton ritual = Button(challenge.HasFlag(DynastyChallenge.Ritualbreaker) ? "Ritualbreaker: ON" : challenge.HasFlag(DynastyChallenge.Defiance) ? "Defiance: ON" : "Ritual Challenge: OFF", 270, 385);
+            ritual.MouseClick += (_, _) => Send("challenge", ((int)challenge & (int)DynastyChallenge.Unbroken) | (challenge.HasFlag(DynastyChallenge.Ritualbreaker) ? (int)DynastyChallenge.Defiance : challenge.HasFlag(DynastyChallenge.Defiance) ? 0 : (int)DynastyChallenge.Ritualbreaker));
             Button("Reward: 2 Forge Crests", 12, 420).MouseClick += (_, _) => ConfirmReward(0, "two bound Forge Crests");
             Button("Reward: 5 Loot Credits", 270, 420).MouseClick += (_, _) => ConfirmReward(1, "five loot credits for your preparation dungeon");
             Button("Reward: Cosmetic Renown", 12, 455).MouseClick += (_, _) => ConfirmReward(2, "two cosmetic renown (titles at 4 and 12)");

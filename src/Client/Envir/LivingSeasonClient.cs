@@ -78,7 +78,7 @@ namespace Client.Envir
             {
                 if (n >= state.Actions.Count) return;
                 var action = state.Actions[n];
-                if (!string.IsNullOrWhiteSpace(action.Input)) { var box = new DXInputWindow(action.Input, action.Label); box.ConfirmButton.MouseClick += (_,_) => { var code = action.Code; var value = box.Value; Send(code, text: value); }; return; }
+                if (!string.IsNullOrWhiteSpace(action.Input)) { var box = new DXInputWindow(action.Input, action.Label); box.ConfirmButton.MouseClick += (_,_) => Send(action.Code, text: box.Value); return; }
                 if (!string.IsNullOrWhiteSpace(action.Confirm)) { new DXMessageBox(action.Confirm, action.Label, DXMessageBoxButtons.YesNo).YesButton.MouseClick += (_,_) => Send(action.Code); return; }
                 Send(action.Code);
             }

@@ -83,7 +83,7 @@ namespace Client.Envir
                 DXMessageBox box = new DXMessageBox("Use your daily campaign reward for " + (crests ? "two bound Forge Crests at the quartermaster?" : "ten bound utility potions?") + " You can choose only one reward per day.", "Taishan Reward", DXMessageBoxButtons.YesNo);
                 box.YesButton.MouseClick += (_, _) => Send(crests ? "crests" : "supplies");
             }
-            private DXButton Button(string text, int x, int y) { DXButton b = new DXButton { Parent = this, Location = new Point(ClientArea.X + x, ClientArea.Y + y), Size = new Size(246, DefaultHeight), Label = { Text = text }, ButtonType = ButtonType.Default }; return b; }
+            private DXButton Button(string text, int x, int y) => new DXButton { Parent = this, Location = new Point(ClientArea.X + x, ClientArea.Y + y), Size = new Size(246, DefaultHeight), Label = { Text = text }, ButtonType = ButtonType.Default };
         }
     }
 }

@@ -246,8 +246,8 @@ namespace Client.Scenes.Views
             textPage = 0;
             lines = raw.Replace("\r", "").Split('\n').SelectMany(Wrap).ToArray();
             progress.Clear();
-            foreach (string source in raw.Split('\n'))
-                foreach (Match m in Regex.Matches(source, @"(?<label>[^/;\r\n]+?)\s*(?<done>\d[\d,]*)\s*/\s*(?<max>\d[\d,]*)", RegexOptions.None, TimeSpan.FromMilliseconds(100)))
+            foreach (string line in raw.Split('\n'))
+                foreach (Match m in Regex.Matches(line, @"(?<label>[^/;\r\n]+?)\s*(?<done>\d[\d,]*)\s*/\s*(?<max>\d[\d,]*)", RegexOptions.None, TimeSpan.FromMilliseconds(100)))
                 {
                     if (progress.Count >= 12) break;
                     if (long.TryParse(m.Groups["done"].Value.Replace(",", ""), out long done) && long.TryParse(m.Groups["max"].Value.Replace(",", ""), out long max) && max > 0)

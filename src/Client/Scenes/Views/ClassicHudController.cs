@@ -229,8 +229,8 @@ namespace Client.Scenes.Views
                 {
                     // Merge separate chat panels into the first one unless a saved
                     // chat layout already exists.
-                    AddDefaultChannels(); var stores = ChatTab.Tabs.Select(t => t.Parent).Where(c => c != null && !c.IsDisposed).Distinct().ToArray();
-                    if (stores.Length > 1 && !preferences.Entries.ContainsKey("chat0")) { foreach (var t in ChatTab.Tabs.ToArray()) { t.Parent = stores[0]; t.Panel.HideTabCheckBox.Checked = false; } foreach (var extra in stores.Skip(1)) if (!extra.IsDisposed) extra.Dispose(); }
+                    AddDefaultChannels(); var chats = ChatTab.Tabs.Select(t => t.Parent).Where(c => c != null && !c.IsDisposed).Distinct().ToArray();
+                    if (chats.Length > 1 && !preferences.Entries.ContainsKey("chat0")) { foreach (var t in ChatTab.Tabs.ToArray()) { t.Parent = chats[0]; t.Panel.HideTabCheckBox.Checked = false; } foreach (var extra in chats.Skip(1)) if (!extra.IsDisposed) extra.Dispose(); }
                     var tabs = ChatTab.Tabs.ToArray();
                     if (tabs.Length > 0)
                     {

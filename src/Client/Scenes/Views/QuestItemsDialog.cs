@@ -52,13 +52,13 @@ public sealed class QuestItemsDialog:DXImageControl
     private void ApplyObsidianStyle(DXButton close,DXLabel title)
     {
         close.Visible=title.Visible=false;Size=new(350,556);
-        obsidianArt=new ObsidianCanvas{Parent=this,Size=Size,Paint=(g,s)=>{ObsidianDrawing.Frame(g,new(Point.Empty,s),45);ObsidianDrawing.Header(g,s,"COLLECTED FOR YOUR QUESTS","Quest items");for(int r=0;r<8;r++)for(int c=0;c<6;c++)ObsidianDrawing.Slot(g,new(25+c*51,105+r*43,49,40));ObsidianDrawing.Line(g,22,470,328,470);}};
+        obsidianArt=new ObsidianCanvas{Parent=this,Size=Size,Paint=(g,s)=>{ObsidianDrawing.Frame(g,new(Point.Empty,s),45);ObsidianDrawing.Header(g,s,"COLLECTED FOR YOUR QUESTS","Quest items");for(int r=0;r<Rows;r++)for(int c=0;c<Columns;c++)ObsidianDrawing.Slot(g,new(25+c*51,105+r*43,49,40));ObsidianDrawing.Line(g,22,470,328,470);}};
         Controls.Remove(obsidianArt);Controls.Insert(0,obsidianArt);
-        var obsidianClose=new ObsidianButton{Parent=this,Quiet=true,Label={Text="×"},Location=new(308,31),Size=new(24,24)};obsidianClose.MouseClick+=(x,y)=>Visible=false;
+        var obsidianClose=new ObsidianButton{Parent=this,Quiet=true,Label={Text="×"},Location=new(308,31),Size=new(24,24)};obsidianClose.MouseClick+=(_,_)=>Visible=false;
         grid.Location=new(22,102);grid.Size=new(306,348);
         for(int i=0;i<grid.Grid.Length;i++)
         {
-            var slot=grid.Grid[i];slot.Location=new(3+(i%6)*51,3+(i/6)*43);slot.Size=new(49,40);slot.ObsidianCell=true;slot.DrawTexture=false;slot.Border=false;
+            var slot=grid.Grid[i];slot.Location=new(3+(i%Columns)*51,3+(i/Columns)*43);slot.Size=new(49,40);slot.ObsidianCell=true;slot.DrawTexture=false;slot.Border=false;
         }
         scroll.Location=new(330,102);scroll.Size=new(12,348);
         progress.Location=new(22,487);progress.Size=new(306,23);progress.Font=ObsidianDrawing.Font(11f);
@@ -83,8 +83,7 @@ public sealed class QuestItemsDialog:DXImageControl
                 cell.Item=null;cell.Hint=null;
                 continue;
             }
-            var entry=entries[index];var represented=new ClientUserItem(entry.Item,entry.Count){Flags=UserItemFlags.QuestItem};
-            cell.Item=represented;
+            var entry=entries[index];cell.Item=new ClientUserItem(entry.Item,entry.Count){Flags=UserItemFlags.QuestItem};
             cell.Hint=$"{entry.Item.ItemName}: {entry.Count:N0} / {entry.Required:N0}\n{entry.QuestName}";
         }
         ShowProgress(-1);

@@ -53,21 +53,21 @@ public static class WorldWeatherArt
             using var pen = new Pen(Color.FromArgb(155 - (ring - 8) * 30, 188, 219, 235), 1.2f);
             graphics.DrawEllipse(pen, tile.X + 32 - radius, tile.Y + 32 - radius * .38f, radius * 2, radius * .76f);
         }
-        var sun = Source(12);
+        var flake = Source(12);
         using (var path = new GraphicsPath())
         {
-            path.AddEllipse(sun.X + 17, sun.Y + 17, 30, 30);
+            path.AddEllipse(flake.X + 17, flake.Y + 17, 30, 30);
             using var glow = new PathGradientBrush(path) { CenterColor = Color.FromArgb(255, 250, 253, 255), SurroundColors = [Color.Transparent] };
             graphics.FillPath(glow, path);
         }
-        using (var core = new SolidBrush(Color.FromArgb(230, 250, 253, 255))) graphics.FillEllipse(core, sun.X + 27, sun.Y + 27, 10, 10);
-        var moon = Source(13);
+        using (var core = new SolidBrush(Color.FromArgb(230, 250, 253, 255))) graphics.FillEllipse(core, flake.X + 27, flake.Y + 27, 10, 10);
+        var rain = Source(13);
         for (var row = 6; row < 58; row++)
             for (var column = 28; column <= 35; column++)
             {
                 var mask = Math.Exp(-Math.Pow((column - 31.5) / 1.25, 2));
                 var faint = Math.Sin((row - 6) / 52d * Math.PI);
-                bitmap.SetPixel(moon.X + column, moon.Y + row, Color.FromArgb((int)(190 * mask * faint), 202, 220, 233));
+                bitmap.SetPixel(rain.X + column, rain.Y + row, Color.FromArgb((int)(190 * mask * faint), 202, 220, 233));
             }
         using (var soft = MistCloud(4187)) graphics.DrawImageUnscaled(soft, Source(14).Location);
         var halo = Source(15);
@@ -97,13 +97,13 @@ public static class WorldWeatherArt
         var sand = Source(23);
         using (var body = new SolidBrush(Color.FromArgb(225, 250, 210, 132)))
         { graphics.FillEllipse(body, sand.X + 24, sand.Y + 25, 14, 10); graphics.FillEllipse(body, sand.X + 42, sand.Y + 35, 8, 5); }
-        for (var spiral = 24; spiral < 32; spiral++)
+        for (var footprint = 24; footprint < 32; footprint++)
         {
-            var tile = Source(spiral); var state = graphics.Save(); graphics.TranslateTransform(tile.X + 32, tile.Y + 32);
-            graphics.RotateTransform(spiral % 4 * 45);
+            var tile = Source(footprint); var state = graphics.Save(); graphics.TranslateTransform(tile.X + 32, tile.Y + 32);
+            graphics.RotateTransform(footprint % 4 * 45);
             using var dust = new SolidBrush(Color.FromArgb(195, 77, 100, 119));
             using var edge = new Pen(Color.FromArgb(115, 248, 251, 254), 1.5f);
-            if (spiral < 28)
+            if (footprint < 28)
             { graphics.FillEllipse(dust, -14, -16, 9, 20); graphics.FillEllipse(dust, 5, -6, 9, 20); graphics.DrawArc(edge, -14, -16, 9, 20, 20, 150); graphics.DrawArc(edge, 5, -6, 9, 20, 20, 150); }
             else
             {
@@ -117,20 +117,20 @@ public static class WorldWeatherArt
             }
             graphics.Restore(state);
         }
-        var fog = Source(32);
+        var leaf = Source(32);
         using (var cloth = new SolidBrush(Color.FromArgb(245, 171, 111, 43)))
-        { graphics.FillClosedCurve(cloth, new Point[] { new(fog.X + 9, fog.Y + 40), new(fog.X + 24, fog.Y + 17), new(fog.X + 53, fog.Y + 22), new(fog.X + 40, fog.Y + 43) }); }
+        { graphics.FillClosedCurve(cloth, new Point[] { new(leaf.X + 9, leaf.Y + 40), new(leaf.X + 24, leaf.Y + 17), new(leaf.X + 53, leaf.Y + 22), new(leaf.X + 40, leaf.Y + 43) }); }
         using (var crack = new Pen(Color.FromArgb(240, 87, 69, 26), 2f))
-            graphics.DrawLine(crack, fog.X + 10, fog.Y + 43, fog.X + 46, fog.Y + 25);
-        var drought = Source(33);
+            graphics.DrawLine(crack, leaf.X + 10, leaf.Y + 43, leaf.X + 46, leaf.Y + 25);
+        var flame = Source(33);
         var ash = new Random(9271);
         using (var ember = new Pen(Color.FromArgb(230, 125, 91, 43), 1.7f))
             for (var spark = 0; spark < 42; spark++)
             {
                 var angle = ash.NextDouble() * Math.PI * 2;
-                var center = new PointF(drought.X + 32 + (float)Math.Cos(angle) * ash.Next(5, 24), drought.Y + 32 + (float)Math.Sin(angle) * ash.Next(5, 22));
-                var side = new PointF(drought.X + 32 + (float)Math.Cos(angle + .8) * ash.Next(12, 26), drought.Y + 32 + (float)Math.Sin(angle + .8) * ash.Next(12, 25));
-                graphics.DrawLines(ember, new PointF[] { center, new(drought.X + ash.Next(22, 42), drought.Y + ash.Next(22, 42)), side });
+                var center = new PointF(flame.X + 32 + (float)Math.Cos(angle) * ash.Next(5, 24), flame.Y + 32 + (float)Math.Sin(angle) * ash.Next(5, 22));
+                var side = new PointF(flame.X + 32 + (float)Math.Cos(angle + .8) * ash.Next(12, 26), flame.Y + 32 + (float)Math.Sin(angle + .8) * ash.Next(12, 25));
+                graphics.DrawLines(ember, new PointF[] { center, new(flame.X + ash.Next(22, 42), flame.Y + ash.Next(22, 42)), side });
             }
         var pressure = Source(34);
         using (var sonic = new Pen(Color.FromArgb(190, 229, 239, 246), 2f))
@@ -157,7 +157,7 @@ public static class WorldWeatherArt
         var bitmap = new Bitmap(Tile, Tile, PixelFormat.Format32bppPArgb);
         for (var y = 0; y < Tile; y++) for (var x = 0; x < Tile; x++)
         {
-            var u = (x + .5) / 64d; var v = (y + .5) / 64d;
+            var u = (x + .5) / Tile; var v = (y + .5) / Tile;
             var body = Math.Max(0, 1 - Math.Pow((u - .5) * 2, 2) - Math.Pow((v - .5) * 2, 2));
             var noise = Noise(seed, u * 4 + Math.Sin(v * 8) * .6, v * 3) * .7 + Noise(seed + 1, u * 9, v * 7) * .3;
             var alpha = (int)(Math.Clamp((noise - .15) * 1.8, 0, 1) * Math.Pow(body, .65) * 220);
@@ -170,7 +170,7 @@ public static class WorldWeatherArt
         var bitmap = new Bitmap(Tile, Tile, PixelFormat.Format32bppPArgb);
         for (var y = 0; y < Tile; y++) for (var x = 0; x < Tile; x++)
         {
-            var u = (x + .5) / 64d; var v = (y + .5) / 64d;
+            var u = (x + .5) / Tile; var v = (y + .5) / Tile;
             var body = Math.Max(0, 1 - Math.Pow((u - .5) * 2, 2) - Math.Pow((v - .5) * 2, 2));
             var a = u * 5 + Math.Sin(v * 8 + seed) * .65;
             var b = v * 5 + Math.Sin(u * 7 - seed) * .55;

@@ -558,8 +558,8 @@ public sealed class WorldWeatherRenderer : IDisposable, ITextureCacheItem
                     // mist above and the ground wetness are what make it read. Snow and sand
                     // are pressed by wind along their fall, caught at different phases.
                     else if (state.Snow > 0) { float flake = 7 + hash % 11; Sprite(12, point.X, point.Y, flake, flake, .6f + (hash % 30) / 100.0f); }
-                    else { float length = 18 + hash % 8, angle = 26 + hash % 14;
-                        Sprite(13, point.X - length / 2, point.Y - angle / 2, length, angle, .65f + (hash % 20) / 100.0f); }
+                    else { float length = 18 + hash % 8, height = 26 + hash % 14;
+                        Sprite(13, point.X - length / 2, point.Y - height / 2, length, height, .65f + (hash % 20) / 100.0f); }
                     LastSkyDraws++;
                     if (++used >= budget) return;
                 }
