@@ -1,4 +1,4 @@
-// Newer .NET APIs that first-commit lines call, for net48 on Mono (DESIGN §1).
+// Newer .NET APIs that the client calls, for net48 on Mono.
 global using ServerPackets = Library.Network.ServerPackets;
 using System.Diagnostics;
 using System.Security.Cryptography;
